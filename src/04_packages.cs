@@ -369,7 +369,7 @@ internal static class Packages
                     string full = Path.GetFullPath(Path.Combine(staging, f.Key.Replace('/', '\\')));
                     // The trailing separator makes sure a sibling such as ".installing-x2" cannot
                     // pass as being inside "staging".
-                    if (!full.StartsWith(staging + "\\", StringComparison.OrdinalIgnoreCase)) continue;
+                    if (!full.StartsWith(staging + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;
                     Directory.CreateDirectory(Path.GetDirectoryName(full));
                     using (Stream src = f.Value.Open())
                     using (FileStream dst = File.Create(full)) src.CopyTo(dst);

@@ -285,7 +285,7 @@ sealed class SpeechBubble
       double pop = t < 0.4 ? Paint.Keyframes(t, new[] { 0, 0.1, 0.18, Exit, 0.4 },
          new[] { 2.4, 0.88, 1.06, 1, 1 }) : 1;
       double spin = t < 0.4 ? Paint.Keyframes(t, new[] { 0, 0.1, 0.18, Exit },
-         new[] { -14, 4, -3, -6 }) : -6;
+         new[] { -14.0, 4, -3, -6 }) : -6;
       if (exitT > 0)
          pop = 1 - 0.4 * exitT;
       // After the spin settles, a short shake runs until 0.46s, about 2*s wide at a fast sine.

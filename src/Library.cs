@@ -64,7 +64,7 @@ internal static class Library
         return (
             from f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories)
             where !Path.GetFileName(f).StartsWith(".")
-            let rel = f.Substring(dir.Length).TrimStart('\\').Replace('\\', '/')
+            let rel = f.Substring(dir.Length).TrimStart('\\', '/').Replace('\\', '/')
             where !rel.Split('/').Any(part => part.StartsWith("."))
             select rel).OrderBy(rel => rel, StringComparer.Ordinal);
     }

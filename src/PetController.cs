@@ -1887,7 +1887,7 @@ internal sealed class PetController
             Tricks.Mood mood = Tricks.MoodOf(animation);
             // Show tricks get a catchphrase and busk tricks a thought. Other moods say nothing.
             if (mood == Tricks.Mood.Show) Say(SpeechKind.Catchphrase);
-            else if (mood == Tricks.Mood.Busk) Say(SpeechKind.Thought);
+            else if (mood == Tricks.Mood.Calm) Say(SpeechKind.Thought);
         }
     }
 

@@ -328,7 +328,6 @@ internal sealed class PetPack {
     }
 }
 
-internal enum ModeKind { Loop, Once, Manual, Look }
 
 /// <summary>What the pet is doing. Loop/Once/Look are the engine's own modes; Manual names an entry
 /// of the pack's "animations" map.</summary>

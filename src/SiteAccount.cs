@@ -224,7 +224,7 @@ internal static class SiteAccount
         }
     }
 
-    internal static Reply Call(string method, string path, string token, string contentType, byte[] body)
+    internal static Reply Call(string method, string path, string token = null, string contentType = null, byte[] body = null)
     {
         var reply = new Reply();
         try
