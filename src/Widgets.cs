@@ -332,7 +332,7 @@ static class Agents
     /// sample is enough.
     /// </summary>
     public static bool IsActive(AgentProfile profile, double? newestWriteAge,
-                                double cpuPercent)
+                                double cpuPercent = 0)
     {
         if (newestWriteAge != null && newestWriteAge.Value <= profile.Recent)
         {

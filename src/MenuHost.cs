@@ -1,0 +1,125 @@
+using System;
+using System.Drawing;
+using System.Runtime.InteropServices;
+using System.Threading;
+using System.Windows.Forms;
+
+// The pet's hidden top-level window: it owns the pet's menu (the pet window itself never
+// activates, so it cannot), and it hears when the display turns off or on.
+internal sealed class MenuHost : NativeWindow
+{
+    // GUID_CONSOLE_DISPLAY_STATE: data 0 = off, 1 = on, 2 = dimmed.
+    static readonly Guid DisplayState = new Guid("6fe69556-704a-47a0-8f24-c28d936fda47");
+    readonly PetController owner;
+
+    public MenuHost(PetController owner)
+    {
+        this.owner = owner;
+        var create = new CreateParams();
+        // Not "Desktop Pets": the manager finds its own window by that title.
+        create.Caption = "Desktop pet menu";
+        CreateHandle(create);
+        Guid setting = DisplayState;
+        Native.RegisterPowerSettingNotification(Handle, ref setting, 0); // DEVICE_NOTIFY_WINDOW_HANDLE
+    }
+
+    protected override void WndProc(ref Message m)
+    {
+        // WM_POWERBROADCAST with PBT_POWERSETTINGCHANGE
+        if (m.Msg == 0x0218 && m.WParam.ToInt64() == 0x8013 && m.LParam != IntPtr.Zero)
+        {
+            var s = (Native.POWERBROADCAST_SETTING)Marshal.PtrToStructure(m.LParam, typeof(Native.POWERBROADCAST_SETTING));
+            if (s.PowerSetting == DisplayState) owner.SetDisplayOff(s.Data == 0);
+        }
+        base.WndProc(ref m);
+    }
+}
+
+// A popup menu built item by item, shown modally; Track returns the picked item's action.
+internal sealed class PopupMenu : IDisposable
+{
+    readonly ContextMenuStrip strip;      // only on the root
+    readonly ToolStripItemCollection items;
+    readonly PopupMenu root;
+    Action picked;
+
+    public PopupMenu()
+    {
+        strip = new ContextMenuStrip();
+        items = strip.Items;
+        root = this;
+    }
+
+    PopupMenu(PopupMenu root, ToolStripItemCollection items) { this.root = root; this.items = items; }
+
+    /// <summary>An item; a null action greys it out.</summary>
+    public void Item(string text, Action action, bool check)
+    {
+        var item = new ToolStripMenuItem(Escape(text)) { Enabled = action != null, Checked = check };
+        if (action != null) item.Click += delegate { root.picked = action; };
+        items.Add(item);
+    }
+
+    /// <summary>Appends a submenu and returns the builder for its items.</summary>
+    public PopupMenu Sub(string text)
+    {
+        var item = new ToolStripMenuItem(Escape(text));
+        items.Add(item);
+        return new PopupMenu(root, item.DropDownItems);
+    }
+
+    public void Separator() { items.Add(new ToolStripSeparator()); }
+
+    /// <summary>Shows the menu at a screen point until it closes; the picked action, or null.</summary>
+    public Action Track(IntPtr owner, PointD at)
+    {
+        bool open = true;
+        strip.Closed += delegate { open = false; };
+        // A popup closes on an outside click only while its owner is in the foreground.
+        Native.SetForegroundWindow(owner);
+        strip.Show(new Point((int)Math.Round(at.X), (int)Math.Round(at.Y)));
+        bool wasDown = ButtonDown();
+        while (open && strip.Visible)
+        {
+            Application.DoEvents();
+            Thread.Sleep(10);
+            // A fresh press outside every open level closes it, even where the system does not.
+            bool down = ButtonDown();
+            if (down && !wasDown)
+            {
+                PointD p = Native.CursorPosition();
+                if (!Over(strip, new Point((int)p.X, (int)p.Y))) strip.Close();
+            }
+            wasDown = down;
+        }
+        // Lets a click that closed the menu finish running its handler.
+        Application.DoEvents();
+        return picked;
+    }
+
+    public void Dispose()
+    {
+        // Disposes the items and their submenus too.
+        if (strip != null) strip.Dispose();
+    }
+
+    // Without escaping, "&" would mark the next letter as the access key.
+    static string Escape(string text) { return text.Replace("&", "&&"); }
+
+    static bool ButtonDown()
+    {
+        // VK_LBUTTON, VK_RBUTTON, VK_MBUTTON; the high bit means down now.
+        return ((Native.GetAsyncKeyState(1) | Native.GetAsyncKeyState(2) | Native.GetAsyncKeyState(4)) & 0x8000) != 0;
+    }
+
+    static bool Over(ToolStripDropDown menu, Point p)
+    {
+        if (menu.Visible && menu.Bounds.Contains(p)) return true;
+        foreach (ToolStripItem item in menu.Items)
+        {
+            var sub = item as ToolStripMenuItem;
+            if (sub != null && sub.HasDropDownItems && sub.DropDown.Visible && Over(sub.DropDown, p)) return true;
+        }
+        return false;
+    }
+}
