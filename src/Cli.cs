@@ -778,9 +778,9 @@ Your ZenneVel account (pets you make are sent for review; the best join the libr
         string id;
         if (positional != null && Directory.Exists(Store.FullPath(positional)) && File.Exists(Path.Combine(Store.FullPath(positional), "pet.json")))
         {
-            // The trailing backslash is trimmed so GetFileName returns the folder name rather than
+            // The trailing separator is trimmed so GetFileName returns the folder name rather than
             // "".
-            folder = Store.FullPath(positional).TrimEnd('\\');
+            folder = Store.FullPath(positional).TrimEnd('\\', '/');
             id = Pets.Slug(Path.GetFileName(folder));
         }
         else
