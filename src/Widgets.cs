@@ -351,9 +351,9 @@ static class Agents
         string root = Path.GetPathRoot(expanded);
         // Wildcards are only expanded from an absolute root. A relative pattern yields nothing.
         if (string.IsNullOrEmpty(root)) return new List<string>();
-        // The split uses backslashes only, so this relies on ExpandPath producing backslash paths.
+        // The split takes either separator, as ExpandPath gives the system's own.
         string[] segments = expanded.Substring(root.Length).Split(
-            new[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            new[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
         var current = new List<string> { root };
         for (int i = 0; i < segments.Length; i++)
         {
