@@ -263,7 +263,7 @@ internal static class Packages
                 // These two would otherwise appear twice, since fresh copies are added after the
                 // loop.
                 if (rel == "package.json" || rel == "preview.png") continue;
-                string full = Path.Combine(petDir, rel.Replace('/', '\\'));
+                string full = Path.Combine(petDir, rel);
                 // PNG and WebP are already compressed, so they are stored as-is to save time.
                 bool picture = rel.EndsWith(".png", StringComparison.OrdinalIgnoreCase) || rel.EndsWith(".webp", StringComparison.OrdinalIgnoreCase);
                 ZipArchiveEntry e = zip.CreateEntry(rel, picture ? CompressionLevel.NoCompression : CompressionLevel.Optimal);
@@ -366,7 +366,7 @@ internal static class Packages
                     // These two are package metadata and never become part of the installed pet.
                     if (f.Key.Equals("package.json", StringComparison.OrdinalIgnoreCase) || f.Key.Equals("preview.png", StringComparison.OrdinalIgnoreCase)) continue;
                     // Nothing that would climb out of the staging folder.
-                    string full = Path.GetFullPath(Path.Combine(staging, f.Key.Replace('/', '\\')));
+                    string full = Path.GetFullPath(Path.Combine(staging, f.Key));
                     // The trailing separator makes sure a sibling such as ".installing-x2" cannot
                     // pass as being inside "staging".
                     if (!full.StartsWith(staging + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) continue;

@@ -609,7 +609,7 @@ Your ZenneVel account (pets you make are sent for review; the best join the libr
         PetPack pack = PetPack.Load(Tools.PetID(new ToolArgs(new string[0], new string[0])));
         Console.WriteLine("Making the preview…");
         Tools.RenderAnimatedPreview(pack, gif);
-        Process.Start(new ProcessStartInfo(gif) { UseShellExecute = true });
+        Process.Start(Path.DirectorySeparatorChar == '/' ? new ProcessStartInfo("xdg-open", "\"" + gif + "\"") : new ProcessStartInfo(gif) { UseShellExecute = true });
         Console.WriteLine("Opened " + gif);
     }
 

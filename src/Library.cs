@@ -81,7 +81,7 @@ internal static class Library
                 // any machine.
                 foreach (string rel in PetFiles(path))
                 {
-                    byte[] hash = sha.ComputeHash(File.ReadAllBytes(Path.Combine(path, rel.Replace('/', '\\'))));
+                    byte[] hash = sha.ComputeHash(File.ReadAllBytes(Path.Combine(path, rel)));
                     text.Append(BitConverter.ToString(hash).Replace("-", "")).Append("  ").Append(rel).Append('\n');
                 }
             }
@@ -101,8 +101,8 @@ internal static class Library
         Directory.CreateDirectory(to);
         foreach (string rel in PetFiles(from))
         {
-            string source = Path.Combine(from, rel.Replace('/', '\\'));
-            string destination = Path.Combine(to, rel.Replace('/', '\\'));
+            string source = Path.Combine(from, rel);
+            string destination = Path.Combine(to, rel);
             // Only strictly newer sources overwrite; the copy takes the source's time so the next
             // sync sees the two as equal.
             if (!File.Exists(destination) || File.GetLastWriteTimeUtc(destination) < File.GetLastWriteTimeUtc(source))

@@ -385,7 +385,7 @@ internal static class SiteAccount
         long bytes = 0; long stamp = 0; int files = 0;
         foreach (string rel in Library.PetFiles(dir))
         {
-            var info = new FileInfo(Path.Combine(dir, rel.Replace('/', '\\')));
+            var info = new FileInfo(Path.Combine(dir, rel));
             bytes += info.Length; stamp = Math.Max(stamp, info.LastWriteTimeUtc.Ticks); files++;
         }
         return files + "/" + bytes + "/" + stamp;
