@@ -85,10 +85,7 @@ internal static class Native
     // ---- Constants ------------------------------------------------------
 
     public static readonly IntPtr HWND_TOPMOST = (IntPtr)(-1);
-    // A message-only parent. Mono's X11 windowing cannot parent to it (it looks the parent up as
-    // one of its own windows), so there the window is a hidden top-level one instead.
-    public static readonly IntPtr HWND_MESSAGE =
-        Environment.OSVersion.Platform == PlatformID.Unix ? IntPtr.Zero : (IntPtr)(-3);
+    public static readonly IntPtr HWND_MESSAGE = (IntPtr)(-3);
 
     public const uint SWP_NOSIZE = 0x1, SWP_NOMOVE = 0x2, SWP_NOZORDER = 0x4,
                       SWP_NOACTIVATE = 0x10, SWP_NOOWNERZORDER = 0x200;

@@ -113,6 +113,7 @@ internal sealed class PetWindow : NativeWindow
                 m.Result = (IntPtr)3; // MA_NOACTIVATE: never take focus
                 return;
             case 0x0201: // WM_LBUTTONDOWN
+            case 0x0203: // WM_LBUTTONDBLCLK, which Mono sends for the second press of a double click
                 // Capture keeps moves and the release arriving when the pointer leaves the pet
                 // mid-drag.
                 Native.SetCapture(Handle);

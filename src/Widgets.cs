@@ -22,7 +22,9 @@ sealed class InputWatcher : NativeWindow
         var create = new CreateParams();
         // A message-only window has no visible surface and receives only messages sent to it,
         // which is all raw input needs.
-        create.Parent = Native.HWND_MESSAGE;
+        // Mono has no message-only windows: there it is a hidden top-level one, which needs a caption.
+        create.Caption = "";
+        if (Type.GetType("Mono.Runtime") == null) create.Parent = Native.HWND_MESSAGE;
         CreateHandle(create);
 
         // Keyboard and mouse with RIDEV_INPUTSINK, so input arrives even
