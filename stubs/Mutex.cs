@@ -14,7 +14,10 @@ using System.Threading;
 /// </summary>
 internal sealed class Mutex : IDisposable
 {
-    static readonly string Folder = Path.Combine(Path.GetTempPath(), "DesktopPets-mutex-" + Environment.UserName);
+    // One folder per user and home, as Local\ is one logon session's: a pet of another HOME
+    // (another data folder) is not this session's.
+    static readonly string Folder = Path.Combine(Path.GetTempPath(), "DesktopPets-mutex-" + Environment.UserName
+        + (Environment.GetEnvironmentVariable("HOME") ?? "").Replace(Path.DirectorySeparatorChar, '_'));
     static readonly int Pid = Process.GetCurrentProcess().Id;
     // This process's open Mutex objects per name.
     static readonly Dictionary<string, int> Counts = new Dictionary<string, int>();

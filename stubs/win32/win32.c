@@ -373,7 +373,8 @@ API BOOL GetWindowRect(void *hwnd, RECT *r)
     if (!x_begin()) return 0;
     int ok = XGetWindowAttributes(dpy, (Window)hwnd, &a)
           && XTranslateCoordinates(dpy, (Window)hwnd, root, 0, 0, &x, &y, &c);
-    if (ok) { r->left = x; r->top = y; r->right = x + a.width; r->bottom = y + a.height; }
+    /* The outer edge, border included, as Windows counts a window's frame. */
+    if (ok) { int b = a.border_width; r->left = x - b; r->top = y - b; r->right = x + a.width + b; r->bottom = y + a.height + b; }
     if (!x_end() || !ok) { errno = ERROR_INVALID_WINDOW_HANDLE; return 0; }
     return 1;
 }

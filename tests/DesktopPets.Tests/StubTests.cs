@@ -1,0 +1,65 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text.RegularExpressions;
+using Xunit;
+
+/// <summary>wp_pet agents and ledges, which see processes and X windows through the Win32
+/// stand-in (stubs/win32).</summary>
+public class StubTests
+{
+    static string Line(string output, string agent) =>
+        output.Split('\n').FirstOrDefault(l => l.Contains(" " + agent + " ")) ?? "(no " + agent + " line)\n" + output;
+
+    [Fact]
+    public void AgentsListsABusyLookalikeWithItsCpuAndNothingWhenIdle()
+    {
+        string idle = Line(Kit.Tool("agents").Out, "OpenCode");
+        Assert.Contains("○ OpenCode", idle);
+
+        // A shell copied (mode and all) under OpenCode's executable name, spinning.
+        string exe = Path.Combine(Kit.TempDir(), "opencode");
+        File.Copy("/bin/sh", exe);
+        var busy = Process.Start(new ProcessStartInfo(exe, "-c \"while :; do :; done\"") { UseShellExecute = false });
+        try
+        {
+            // Until its exec, the child is still a forked mono.
+            for (int i = 0; i < 50 && Native.ProcessPath((uint)busy.Id) != exe; i++) System.Threading.Thread.Sleep(20);
+            var r = Kit.Tool("agents");
+            string line = Line(r.Out, "OpenCode");
+            Assert.True(line.Contains("● OpenCode"), line);
+            Assert.True(int.Parse(Regex.Match(line, @"cpu:\s*(\d+)%").Groups[1].Value) >= 8, line);
+            Assert.Contains("At least one agent is working.", r.Out);
+        }
+        finally { busy.Kill(); busy.WaitForExit(); }
+    }
+
+    [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
+    [DllImport("libX11.so.6")] static extern IntPtr XDefaultRootWindow(IntPtr dpy);
+    [DllImport("libX11.so.6")] static extern IntPtr XCreateSimpleWindow(IntPtr dpy, IntPtr parent, int x, int y, uint w, uint h, uint border, UIntPtr fg, UIntPtr bg);
+    [DllImport("libX11.so.6")] static extern int XMapWindow(IntPtr dpy, IntPtr w);
+    [DllImport("libX11.so.6")] static extern int XSync(IntPtr dpy, bool discard);
+    [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr dpy);
+
+    [Fact]
+    public void LedgesListsTheTopOfAnOpenXWindow()
+    {
+        Assert.StartsWith("0 app windows, 0 window tops", Kit.Tool("ledges").Out);
+        // Another X client's 400×300 window at (200, 300) with a 1 px border.
+        IntPtr dpy = XOpenDisplay(IntPtr.Zero);
+        Assert.NotEqual(IntPtr.Zero, dpy);
+        try
+        {
+            IntPtr w = XCreateSimpleWindow(dpy, XDefaultRootWindow(dpy), 200, 300, 400, 300, 1, UIntPtr.Zero, UIntPtr.Zero);
+            XMapWindow(dpy, w);
+            XSync(dpy, false);
+            var r = Kit.Tool("ledges");
+            Assert.Equal(0, r.Code);
+            Assert.StartsWith("1 app windows, 1 window tops", r.Out);
+            Assert.Contains($"window {w.ToInt64()}: y 300, x 200–602", r.Out);
+        }
+        finally { XCloseDisplay(dpy); }
+    }
+}
