@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
@@ -78,14 +79,16 @@ internal sealed class PopupMenu : IDisposable
         // A popup closes on an outside click only while its owner is in the foreground.
         Native.SetForegroundWindow(owner);
         strip.Show(new Point((int)Math.Round(at.X), (int)Math.Round(at.Y)));
-        bool wasDown = ButtonDown();
+        bool wasDown = (Buttons() & 0x8000) != 0;
         while (open && strip.Visible)
         {
             Application.DoEvents();
             Thread.Sleep(10);
-            // A fresh press outside every open level closes it, even where the system does not.
-            bool down = ButtonDown();
-            if (down && !wasDown)
+            // A fresh press outside every open level closes it, even where the system does not;
+            // the low bit catches a click too short to be seen down.
+            int state = Buttons();
+            bool down = (state & 0x8000) != 0;
+            if ((down && !wasDown) || (state & 1) != 0)
             {
                 PointD p = Native.CursorPosition();
                 if (!Over(strip, new Point((int)p.X, (int)p.Y))) strip.Close();
@@ -94,6 +97,10 @@ internal sealed class PopupMenu : IDisposable
         }
         // Lets a click that closed the menu finish running its handler.
         Application.DoEvents();
+        // Mono can leave a closed menu holding the keyboard; the message loop then throws on the
+        // next press on any window that is not a Control (the pet's). .NET has no such property.
+        var capture = typeof(Application).GetProperty("KeyboardCapture", BindingFlags.NonPublic | BindingFlags.Static);
+        if (capture != null) capture.SetValue(null, null);
         return picked;
     }
 
@@ -106,10 +113,11 @@ internal sealed class PopupMenu : IDisposable
     // Without escaping, "&" would mark the next letter as the access key.
     static string Escape(string text) { return text.Replace("&", "&&"); }
 
-    static bool ButtonDown()
+    static int Buttons()
     {
-        // VK_LBUTTON, VK_RBUTTON, VK_MBUTTON; the high bit means down now.
-        return ((Native.GetAsyncKeyState(1) | Native.GetAsyncKeyState(2) | Native.GetAsyncKeyState(4)) & 0x8000) != 0;
+        // VK_LBUTTON, VK_RBUTTON, VK_MBUTTON; the high bit means down now, the low one pressed
+        // since the last query.
+        return Native.GetAsyncKeyState(1) | Native.GetAsyncKeyState(2) | Native.GetAsyncKeyState(4);
     }
 
     static bool Over(ToolStripDropDown menu, Point p)

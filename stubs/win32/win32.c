@@ -203,14 +203,21 @@ API BOOL SystemParametersInfoW(UINT action, UINT ui, void *pv, UINT ini)
     return 0;
 }
 
+/* Presses of buttons 1-3 seen by the raw input watcher (below), for GetAsyncKeyState's low bit. */
+static volatile unsigned presses[3];
+
 API short GetAsyncKeyState(int vk)
 {
+    static unsigned seen[3];
     Window r, c; int rx, ry, wx, wy; unsigned int mask = 0;
     if (!x_begin()) return 0;
     XQueryPointer(dpy, root, &r, &c, &rx, &ry, &wx, &wy, &mask);
     x_end();
     unsigned int bit = vk == 1 ? Button1Mask : vk == 2 ? Button3Mask : vk == 4 ? Button2Mask : 0; /* VK_[LRM]BUTTON */
-    return (mask & bit) ? (short)0x8000 : 0;
+    int i = vk == 1 ? 0 : vk == 2 ? 2 : vk == 4 ? 1 : -1, pressed = 0;
+    /* The low bit: pressed since the last query, so a click too short to be seen down still counts. */
+    if (i >= 0 && presses[i] != seen[i]) { seen[i] = presses[i]; pressed = 1; }
+    return (short)(((mask & bit) ? 0x8000 : 0) | pressed);
 }
 
 /* Display-off notices never come; the registration succeeds. */
@@ -707,6 +714,7 @@ static int watch_xi2(void)
         if (ck->type != GenericEvent || ck->extension != opcode || !XGetEventData(rdpy, ck)) continue;
         XIRawEvent_ *r = ck->data;
         if (ck->evtype == XI_RawKeyPress) post(T_KEY);
+        else if (ck->evtype == XI_RawButtonPress && r->detail >= 1 && r->detail <= 3) presses[r->detail - 1]++;
         else if (ck->evtype == XI_RawButtonPress && r->detail >= 4 && r->detail <= 7)
             post((r->detail < 6 ? T_WHEEL : T_HWHEEL) | (r->detail == 5 || r->detail == 6 ? T_NEG : 0));
         else if (ck->evtype == XI_RawMotion && r->deviceid >= 0 && r->deviceid < 256 && r->sourceid >= 0 && r->sourceid < 256) {
