@@ -173,8 +173,8 @@ sealed class BehaviorEngine
             rapidClickCount = 0;
             if (StartOneShot(Trigger.Irritated, now)) return;
         }
-        if (hasOneShot && now < oneShotUntil) return;   // a running one-shot isn't overlapped
         if (isDouble && StartOneShot(Trigger.DoubleClick, now)) return;
+        if (hasOneShot && now < oneShotUntil) return;   // a running one-shot isn't overlapped
         StartOneShot(Trigger.Click, now);
     }
 

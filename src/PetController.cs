@@ -1832,8 +1832,9 @@ internal sealed class PetController
         if (Pack == null || !visible || (reduceMotion && kind == SpeechKind.Thought)) return false;
         if (!force && !settings.Says(kind)) return false;
         double t = Now();
-        // A bubble already up is not replaced, except by a reply or a forced line.
-        if (!force && speech.Visible && kind != SpeechKind.Reply) return false;
+        // A bubble already up is not replaced, except by a reply, a forced line, or a catchphrase
+        // over a reply (the one to a double click's first click).
+        if (!force && speech.Visible && kind != SpeechKind.Reply && (kind != SpeechKind.Catchphrase || speech.Kind != SpeechKind.Reply)) return false;
         // The last line is passed in so the pick can avoid it.
         text = text ?? PetLines.Pick(Pack.Id, kind, packIsAnimal, lastLine);
         if (string.IsNullOrEmpty(text)) return false;
