@@ -55,6 +55,10 @@ public class PetTests
     {
         Kit.Result r = Kit.Run(args);
         Assert.True(r.Code == 0, string.Join(" ", args) + ": " + r.Out + r.Err);
+        // The pet empties the request file once it has taken the request.
+        var clock = Stopwatch.StartNew();
+        while (File.Exists(Store.RequestFile) && new FileInfo(Store.RequestFile).Length > 0 && clock.ElapsedMilliseconds < 5000)
+            Thread.Sleep(50);
     }
 
     [Fact]
