@@ -1927,7 +1927,7 @@ sealed class ManagerForm : Form
             }));
         }
         var menu = new ContextMenuStrip();
-        menu.Items.Add("Show in Folder", null, delegate { Process.Start("explorer.exe", "/select,\"" + p.FilePath + "\""); });
+        menu.Items.Add("Show in Folder", null, delegate { Process.Start(Path.DirectorySeparatorChar == '/' ? "xdg-open" : "explorer.exe", (Path.DirectorySeparatorChar == '/' ? "\"" + Packages.Dir : "/select,\"" + p.FilePath) + "\""); });
         if (enabled)
         {
             menu.Items.Add("Play an Animation…", null, delegate { Act(delegate { PlayRandom(p.Id); }); });
@@ -2761,9 +2761,9 @@ sealed class ManagerForm : Form
                 // package shows in the list.
                 Action task = delegate
                 {
-                    // A trailing backslash is trimmed so GetFileName returns the folder name
+                    // A trailing separator is trimmed so GetFileName returns the folder name
                     // instead of "".
-                    string id = Pets.Slug(Path.GetFileName(path.TrimEnd('\\')));
+                    string id = Pets.Slug(Path.GetFileName(path.TrimEnd('\\', '/')));
                     Packages.Create(path, Path.Combine(Packages.Dir, id + ".petpkg"), id, null, null, null);
                     EnablePackage(Packages.Read(Path.Combine(Packages.Dir, id + ".petpkg")));
                 };
@@ -2834,7 +2834,7 @@ sealed class ManagerForm : Form
             });
             if (made != null && Ui.Ask(this, string.Format("Saved {0}.\n\nShare that file: anyone with Desktop Pets can add it. Show it in its folder?", Path.GetFileName(made.FilePath))))
             {
-                Process.Start("explorer.exe", "/select,\"" + made.FilePath + "\"");
+                Process.Start(Path.DirectorySeparatorChar == '/' ? "xdg-open" : "explorer.exe", (Path.DirectorySeparatorChar == '/' ? "\"" + Packages.Dir : "/select,\"" + made.FilePath) + "\"");
             }
             if (made != null && SiteAccount.AutoShare)
             {
@@ -2846,7 +2846,7 @@ sealed class ManagerForm : Form
     static void OpenFolder(string dir)
     {
         Directory.CreateDirectory(dir);
-        Process.Start("explorer.exe", "\"" + dir + "\"");
+        Process.Start(Path.DirectorySeparatorChar == '/' ? "xdg-open" : "explorer.exe", "\"" + dir + "\"");
     }
 
     void OnDragEnter(object sender, DragEventArgs e)

@@ -29,9 +29,9 @@ internal static class Paint
         if (families.TryGetValue(key, out f)) return f;
         foreach (string name in names)
         {
-            // The FontFamily constructor throws for a family that is not installed, so the next
-            // name in the stack is tried.
-            try { f = new FontFamily(name); break; }
+            // The FontFamily constructor throws for a family that is not installed (Mono gives a
+            // stand-in under another name instead), so the next name in the stack is tried.
+            try { f = new FontFamily(name); if (f.Name.Equals(name, StringComparison.OrdinalIgnoreCase)) break; f = null; }
             catch { }
         }
         // The fallback is cached too, so a stack with nothing installed is probed only once.
