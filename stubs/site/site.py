@@ -14,7 +14,8 @@ Data folder:
   pets/*.petpkg      the catalog; id, name, version, author, description come from each package's
                      package.json (as the program reads them), sha1 and size from the file, the
                      preview from its preview.png. Two files with one id: the higher version wins.
-  catalog.json       optional: {"<id>": {"category": "animals", "official": false}, ...}
+  catalog.json       optional: {"<id>": {"category": "animals", "official": false}, ...}; "damaged": true
+                     sends that pet's package with one byte changed, as a transfer gone wrong
   accounts.json      [{"id": 1, "name": "Ann", "email": "ann@example.com", "password": "pw",
                        "code": true}, ...]  ("code": true = sign-in asks for an emailed code)
   mailbox.txt        written here: one line "<email> <code>" per code that would have been mailed
@@ -225,7 +226,10 @@ class Site(BaseHTTPRequestHandler):
                            for c in catalog())
             return self.send(200, ("<h1>Pets library</h1><ul>%s</ul>" % rows).encode(), "text/html; charset=utf-8")
         if route.startswith("/pets/packages/"):
-            return self.file(path("pets", os.path.basename(route)), "application/octet-stream")
+            name = os.path.basename(route)
+            damaged = any(c[1] == name and (load("catalog.json", {}).get(c[0]["id"]) or {}).get("damaged")
+                          for c in catalog())
+            return self.file(path("pets", name), "application/octet-stream", damaged)
         if route.startswith("/pets/previews/") and route.endswith(".png"):
             pid = os.path.basename(route)[:-4]
             for info, name, preview, content in catalog():
@@ -239,16 +243,24 @@ class Site(BaseHTTPRequestHandler):
             return self.send(200, found[0] if found else {"version": None})
         if route == "/api/app/releases":
             return self.send(200, {"releases": releases(platform)})
+        if route in ("/account/", "/account/register/", "/account/forgot/"):   # the browser pages the app links to
+            page = {"/account/": "Your account", "/account/register/": "Create an account",
+                    "/account/forgot/": "Forgot your password"}[route]
+            return self.send(200, ("<h1>%s</h1><p>Accounts live in accounts.json here.</p>" % page).encode(),
+                             "text/html; charset=utf-8")
         if route == "/api/auth/me":
             a, _ = self.user()
             return self.send(200, {"user": public(a) if a else None})   # no user: the app forgets it
         self.fail(404, "not_found", "Not found.")
 
-    def file(self, name, kind):
+    def file(self, name, kind, damaged=False):
         if not os.path.isfile(name):
             return self.fail(404, "not_found", "No such file.")
         with open(name, "rb") as f:
-            self.send(200, f.read(), kind)
+            data = bytearray(f.read())
+        if damaged and data:
+            data[len(data) // 2] ^= 0xFF
+        self.send(200, bytes(data), kind)
 
     def do_DELETE(self):
         if urlsplit(self.path).path == "/api/auth/token":
