@@ -2058,7 +2058,7 @@ sealed class ManagerForm : Form
         var surprise = Ui.Button("Surprise me", delegate { SurpriseMe(); });
         surprise.Glyph = Glyphs.Dice;
         var refresh = Ui.Button("Refresh", delegate { LoadLibrary(); });
-        var website = Ui.Button("Open Website", delegate { Process.Start(new ProcessStartInfo(LibraryHome()) { UseShellExecute = true }); });
+        var website = Ui.Button("Open Website", delegate { Ui.Open(LibraryHome()); });
         string[] chipNames = { "All", "Yours", "Animals", "Anime", "Community" };
         libraryChips = new Chip[chipNames.Length];
         for (int i = 0; i < chipNames.Length; i++)
@@ -3092,7 +3092,7 @@ sealed class ManagerForm : Form
         {
             // Paths are relative to the site root, e.g. "account/" resolves under
             // SiteAccount.Site.
-            Process.Start(new ProcessStartInfo(new Uri(SiteAccount.Site, path).ToString()) { UseShellExecute = true });
+            Ui.Open(new Uri(SiteAccount.Site, path).ToString());
         }
         catch (Exception) { }
     }
