@@ -28,7 +28,7 @@ public class SiteTests
         finally
         {
             try { server.Kill(); } catch (InvalidOperationException) { }
-            Store.Clear("library_url");
+            Store.Write("http://127.0.0.1:9/pets/library.json", "library_url");
             Store.Clear("account");
         }
     }

@@ -36,6 +36,9 @@ internal static class Kit
 
     static Kit()
     {
+        // No test reaches the real website: online calls go to a closed port here unless a test
+        // starts the stand-in.
+        Store.Write("http://127.0.0.1:9/pets/library.json", "library_url");
         EventHandler clean = delegate { try { Directory.Delete(scratch, true); } catch { } };
         AppDomain.CurrentDomain.DomainUnload += clean;
         AppDomain.CurrentDomain.ProcessExit += clean;
