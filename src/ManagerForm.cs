@@ -1927,7 +1927,7 @@ sealed class ManagerForm : Form
             }));
         }
         var menu = new ContextMenuStrip();
-        menu.Items.Add("Show in Folder", null, delegate { Process.Start(Path.DirectorySeparatorChar == '/' ? "xdg-open" : "explorer.exe", (Path.DirectorySeparatorChar == '/' ? "\"" + Packages.Dir : "/select,\"" + p.FilePath) + "\""); });
+        menu.Items.Add("Show in Folder", null, delegate { if (Path.DirectorySeparatorChar == '/') OpenFolder(Packages.Dir); else Process.Start("explorer.exe", "/select,\"" + p.FilePath + "\""); });
         if (enabled)
         {
             menu.Items.Add("Play an Animation…", null, delegate { Act(delegate { PlayRandom(p.Id); }); });
@@ -2834,7 +2834,8 @@ sealed class ManagerForm : Form
             });
             if (made != null && Ui.Ask(this, string.Format("Saved {0}.\n\nShare that file: anyone with Desktop Pets can add it. Show it in its folder?", Path.GetFileName(made.FilePath))))
             {
-                Process.Start(Path.DirectorySeparatorChar == '/' ? "xdg-open" : "explorer.exe", (Path.DirectorySeparatorChar == '/' ? "\"" + Packages.Dir : "/select,\"" + made.FilePath) + "\"");
+                if (Path.DirectorySeparatorChar == '/') OpenFolder(Packages.Dir);
+                else Process.Start("explorer.exe", "/select,\"" + made.FilePath + "\"");
             }
             if (made != null && SiteAccount.AutoShare)
             {
@@ -2846,7 +2847,9 @@ sealed class ManagerForm : Form
     static void OpenFolder(string dir)
     {
         Directory.CreateDirectory(dir);
-        Process.Start(Path.DirectorySeparatorChar == '/' ? "xdg-open" : "explorer.exe", "\"" + dir + "\"");
+        // Off Windows the folder opens through xdg-open, like any other path.
+        if (Path.DirectorySeparatorChar == '/') { Ui.Open(dir); return; }
+        Process.Start("explorer.exe", "\"" + dir + "\"");
     }
 
     void OnDragEnter(object sender, DragEventArgs e)
