@@ -46,7 +46,8 @@ public class StubTests
     [Fact]
     public void LedgesListsTheTopOfAnOpenXWindow()
     {
-        Assert.StartsWith("0 app windows, 0 window tops", Kit.Tool("ledges").Out);
+        // Windows that other tests' processes leave for a moment may be listed too; this one is not yet.
+        Assert.DoesNotContain("y 300, x 200–602", Kit.Tool("ledges").Out);
         // Another X client's 400×300 window at (200, 300) with a 1 px border.
         IntPtr dpy = XOpenDisplay(IntPtr.Zero);
         Assert.NotEqual(IntPtr.Zero, dpy);
@@ -57,7 +58,6 @@ public class StubTests
             XSync(dpy, false);
             var r = Kit.Tool("ledges");
             Assert.Equal(0, r.Code);
-            Assert.StartsWith("1 app windows, 1 window tops", r.Out);
             Assert.Contains($"window {w.ToInt64()}: y 300, x 200–602", r.Out);
         }
         finally { XCloseDisplay(dpy); }
