@@ -165,6 +165,7 @@ internal static class Library
         }
         Directory.CreateDirectory(Store.PetsDir);
         bool added = false;
+        var sheets = new HashSet<string>();
 
         // Library to local. A plain png or webp in the library is a pet that was shared as
         // a sheet; it is imported under its file name whenever it has changed.
@@ -180,6 +181,7 @@ internal static class Library
                 // Sheets are installed under the slug of their file name, so two sheets with the
                 // same slug land in one pet.
                 id = Pets.Slug(sheetName);
+                sheets.Add(id);
             }
             else
                 continue;
@@ -228,8 +230,9 @@ internal static class Library
             }
         }
 
-        // Local to library: newer files of installed pets go back to the library.
-        foreach (string id in Pets.InstalledIDs())
+        // Local to library: newer files of installed pets go back to the library; a pet shared
+        // as a sheet stays a sheet there.
+        foreach (string id in Pets.InstalledIDs().Where(i => !sheets.Contains(i)))
         {
             string dir = PetPack.DirectoryFor(id);
             string target = Path.Combine(library, id);

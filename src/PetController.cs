@@ -1886,7 +1886,7 @@ internal sealed class PetController
                           : settings.BubblesOften == "often" ? 0.7 : 0.4;
             if (Rnd.Next() >= chance) return;
             Tricks.Mood mood = Tricks.MoodOf(animation);
-            // Show tricks get a catchphrase and busk tricks a thought. Other moods say nothing.
+            // Show tricks get a catchphrase and calm tricks a thought. Other moods say nothing.
             if (mood == Tricks.Mood.Show) Say(SpeechKind.Catchphrase);
             else if (mood == Tricks.Mood.Calm) Say(SpeechKind.Thought);
         }

@@ -425,6 +425,31 @@ public class CliTests
     }
 
     [Fact]
+    public void SyncImportsALibrarySheetOnceAndAgainOnlyWhenItChanges()
+    {
+        Kit.WithLibrary(library =>
+        {
+            string sheet = Path.Combine(library, "space_cat.png");
+            File.Copy(Kit.CodexPng, sheet);
+            Assert.Contains("Imported sheet from library: space_cat", Kit.Run("sync").Out);
+            string manifest = Path.Combine(PetPack.DirectoryFor("space_cat"), "pet.json");
+            DateTime written = File.GetLastWriteTimeUtc(manifest);
+            int requests = Kit.Requests().Length;
+
+            var again = Kit.Run("sync");
+            Assert.True(again.Code == 0, again.Err);
+            Assert.DoesNotContain("Imported", again.Out);
+            Assert.Equal(written, File.GetLastWriteTimeUtc(manifest));
+            Assert.Equal(requests, Kit.Requests().Length);
+            Assert.False(Directory.Exists(Path.Combine(library, "space_cat")));
+
+            Kit.Sheet(sheet, 192, 208, 8, 3, 8, 8, 4, 5, 8, 6, 6, 6);
+            Assert.Contains("Imported sheet from library: space_cat", Kit.Run("sync").Out);
+            Assert.Equal(3.0, Kit.Anim("space_cat", "idle")["frames"]);
+        });
+    }
+
+    [Fact]
     public void ShareCopiesAPetToTheLibrary()
     {
         string dir = Kit.NewPet("share-a");
