@@ -3016,7 +3016,8 @@ sealed class ManagerForm : Form
         inner.SetColumnSpan(buttons, 2);
         inner.RowCount++;
 
-        var footer = new FlowLayoutPanel { AutoSize = true, WrapContents = false, Margin = new Padding(0, Ui.Px(18), 0, 0) };
+        // Mono does not widen the table's columns for a spanning row, so there the footer wraps.
+        var footer = new FlowLayoutPanel { AutoSize = true, WrapContents = Type.GetType("Mono.Runtime") != null, Margin = new Padding(0, Ui.Px(18), 0, 0) };
         versionLabel.Text = "Desktop Pets 1.4.0";
         versionLabel.Margin = new Padding(0, Ui.Px(9), Ui.Px(16), 0);
         footer.Controls.Add(versionLabel);

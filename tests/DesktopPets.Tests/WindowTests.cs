@@ -369,6 +369,24 @@ public sealed class WindowTests : IDisposable
         });
     }
 
+    [Fact]
+    public void UninstallShowsWholeInsideTheSettingsPage()
+    {
+        WithManager(m =>
+        {
+            Call(m, "ShowPage", 2);
+            Call(m, "ShowUpdateState");
+            Application.DoEvents();
+            var page = Get<Control>(m, "settingsPage");
+            var uninstall = Button(page, "Uninstall Desktop Pets…");
+            for (Control c = uninstall; c != page; c = c.Parent)
+            {
+                var room = c.Parent == page ? page.DisplayRectangle : c.Parent.ClientRectangle;
+                Assert.True(room.Contains(c.Bounds), c.GetType().Name + " " + c.Bounds + " outside " + room);
+            }
+        });
+    }
+
     // ---- header, greetings and links --------------------------------------------------
 
     [Fact]
