@@ -78,6 +78,16 @@ internal sealed class PopupMenu : IDisposable
         strip.Closed += delegate { open = false; };
         // A popup closes on an outside click only while its owner is in the foreground.
         Native.SetForegroundWindow(owner);
+        // Mono's tray icon still holds the mouse while its MouseUp handler (this menu) runs, so
+        // every click would go back to the icon: it lets go here. .NET has no XplatUI.
+        var grab = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUI")?.GetMethod("GrabInfo", BindingFlags.NonPublic | BindingFlags.Static);
+        if (grab != null)
+        {
+            var info = new object[3];
+            grab.Invoke(null, info);
+            var holder = Control.FromHandle((IntPtr)info[0]);
+            if (holder != null) holder.Capture = false;
+        }
         strip.Show(new Point((int)Math.Round(at.X), (int)Math.Round(at.Y)));
         bool wasDown = (Buttons() & 0x8000) != 0;
         while (open && strip.Visible)
