@@ -625,9 +625,69 @@ API void *GetForegroundWindow(void)
     return (void *)w;
 }
 
-/* Not found: the manager's second launch still hands its files over by file. */
-API void *FindWindowA(const char *cls, const char *title) { return NULL; }
-API BOOL SetForegroundWindow(void *hwnd) { return 0; }
+/* A window's title (_NET_WM_NAME, else WM_NAME) and class (WM_CLASS), as FindWindow compares them. */
+static int named(Window w, const char *cls, const char *title)
+{
+    Atom at; int fmt; unsigned long n, left; unsigned char *data = NULL; char *name = NULL;
+    XClassHint hint = { NULL, NULL };
+    int ok = 1;
+    if (title) {
+        if (XGetWindowProperty(dpy, w, XInternAtom(dpy, "_NET_WM_NAME", False), 0, 1024, False,
+                               XInternAtom(dpy, "UTF8_STRING", False), &at, &fmt, &n, &left, &data) == Success && data && fmt == 8)
+            ok = n == strlen(title) && !memcmp(data, title, n);
+        else ok = XFetchName(dpy, w, &name) && !strcmp(name, title);
+        if (data) XFree(data);
+        if (name) XFree(name);
+    }
+    if (ok && cls) {
+        ok = XGetClassHint(dpy, w, &hint) && ((hint.res_class && !strcasecmp(hint.res_class, cls)) || (hint.res_name && !strcasecmp(hint.res_name, cls)));
+        if (hint.res_name) XFree(hint.res_name);
+        if (hint.res_class) XFree(hint.res_class);
+    }
+    return ok;
+}
+
+/* The frontmost top-level window (the client in a window manager's frame) with that title and class. */
+API void *FindWindowA(const char *cls, const char *title)
+{
+    Window r, parent, *kids = NULL, found = 0;
+    unsigned int n = 0;
+    if (!x_begin()) return NULL;
+    if (XQueryTree(dpy, root, &r, &parent, &kids, &n))
+        for (unsigned int i = n; i-- > 0 && !found;) {
+            Window c = client_of(kids[i], 0);
+            if (named(c ? c : kids[i], cls, title)) found = c ? c : kids[i];
+        }
+    if (kids) XFree(kids);
+    x_end();
+    return (void *)found;
+}
+
+/* Raises the window and gives it the focus: by _NET_ACTIVE_WINDOW where a window manager runs,
+   else directly. A window that is not shown (the pet's menu owner) is left alone: Mono takes the
+   restack of a window that is not a Control for one and throws. */
+API BOOL SetForegroundWindow(void *hwnd)
+{
+    XWindowAttributes a;
+    if (!hwnd || !x_begin()) return 0;
+    Window w = (Window)hwnd, top = toplevel(w), c = top ? client_of(top, 0) : 0;
+    if (!XGetWindowAttributes(dpy, w, &a) || a.map_state != IsViewable) { x_end(); return 0; }
+    if (prop_long(root, "_NET_SUPPORTING_WM_CHECK", XA_WINDOW)) {
+        XEvent e;
+        memset(&e, 0, sizeof e);
+        e.xclient.type = ClientMessage;
+        e.xclient.window = c ? c : w;
+        e.xclient.message_type = XInternAtom(dpy, "_NET_ACTIVE_WINDOW", False);
+        e.xclient.format = 32;
+        e.xclient.data.l[0] = 2;                      /* from a pager: no focus-stealing check */
+        e.xclient.data.l[1] = CurrentTime;
+        XSendEvent(dpy, root, False, SubstructureRedirectMask | SubstructureNotifyMask, &e);
+    } else {
+        XRaiseWindow(dpy, top ? top : w);
+        XSetInputFocus(dpy, w, RevertToParent, CurrentTime);
+    }
+    return x_end();
+}
 
 /* Nothing is cloaked; the frame is the window's rectangle. */
 API int32_t DwmGetWindowAttribute(void *hwnd, UINT attr, void *pv, UINT cb)
@@ -638,7 +698,36 @@ API int32_t DwmGetWindowAttribute(void *hwnd, UINT attr, void *pv, UINT cb)
     return (int32_t)0x80070057;                                      /* E_INVALIDARG */
 }
 
-API int32_t SHQueryUserNotificationState(int *state) { *state = 5; return 0; } /* QUNS_ACCEPTS_NOTIFICATIONS */
+/* 2 (QUNS_BUSY: a full-screen application is running) when the active window is full screen:
+   _NET_WM_STATE_FULLSCREEN, or a rectangle that covers the whole monitor it is on; else 5
+   (QUNS_ACCEPTS_NOTIFICATIONS). */
+API int32_t SHQueryUserNotificationState(int *state)
+{
+    Window w = (Window)GetForegroundWindow();
+    int full = 0;
+    RECT r;
+    *state = 5;
+    if (!w || !x_begin()) return 0;
+    Window c = client_of(w, 0);
+    Atom at, fs = XInternAtom(dpy, "_NET_WM_STATE_FULLSCREEN", False);
+    int fmt; unsigned long n, left; unsigned char *data = NULL;
+    if (XGetWindowProperty(dpy, c ? c : w, XInternAtom(dpy, "_NET_WM_STATE", False), 0, 64, False, XA_ATOM,
+                           &at, &fmt, &n, &left, &data) == Success && data && fmt == 32)
+        for (unsigned long i = 0; i < n; i++) if ((Atom)((long *)data)[i] == fs) full = 1;
+    if (data) XFree(data);
+    if (!full && GetWindowRect((void *)w, &r)) {
+        read_monitors();
+        int x = (r.left + r.right) / 2, y = (r.top + r.bottom) / 2;
+        for (int i = 0; i < nmonitors; i++) {
+            RECT m = monitors[i];
+            if (x >= m.left && x < m.right && y >= m.top && y < m.bottom)
+                full = r.left <= m.left && r.top <= m.top && r.right >= m.right && r.bottom >= m.bottom;
+        }
+    }
+    x_end();
+    if (full) *state = 2;
+    return 0;
+}
 
 /* ------------------------------------------------------------ raw input */
 

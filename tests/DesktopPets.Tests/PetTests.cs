@@ -62,7 +62,7 @@ public class PetTests
     }
 
     [Fact]
-    public void Pet_runs_and_answers_status_say_play_sleep_wake_and_quit()
+    public void PetRunsAndAnswersStatusSayPlaySleepWakeAndQuit()
     {
         WithPet("pt", pet =>
         {
@@ -91,7 +91,7 @@ public class PetTests
     }
 
     [Fact]
-    public void Off_on_toggle_reset_and_wander_now_reach_the_pet()
+    public void OffOnToggleResetAndWanderNowReachThePet()
     {
         WithPet("pu", pet =>
         {
@@ -115,8 +115,57 @@ public class PetTests
         });
     }
 
+    /// <summary>Whether another process's window floats shown above the rest: the pet's.</summary>
+    static bool PetShown()
+    {
+        bool shown = false;
+        Native.EnumWindows((h, _) => { shown |= Native.IsWindowVisible(h) && (Native.GetExStyle(h) & 8) != 0; return true; }, IntPtr.Zero);
+        return shown;
+    }
+
+    static bool Until(Func<bool> done, int ms)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!done() && clock.ElapsedMilliseconds < ms) Thread.Sleep(100);
+        return done();
+    }
+
     [Fact]
-    public void A_hidden_pet_without_a_tray_icon_ends_at_start()
+    public void APetHidesOverAFocusedFullScreenWindowOnlyWithFullscreenOff()
+    {
+        WithPet("pf", pet =>
+        {
+            var screen = System.Windows.Forms.Screen.PrimaryScreen.Bounds;
+            IntPtr dpy = StubTests.XOpenDisplay(IntPtr.Zero);
+            try
+            {
+                IntPtr root = StubTests.XDefaultRootWindow(dpy);
+                IntPtr full = StubTests.XCreateSimpleWindow(dpy, root, 0, 0, (uint)screen.Width, (uint)screen.Height, 0, UIntPtr.Zero, UIntPtr.Zero);
+                IntPtr normal = StubTests.XCreateSimpleWindow(dpy, root, 100, 100, 300, 200, 0, UIntPtr.Zero, UIntPtr.Zero);
+                StubTests.XMapWindow(dpy, full);
+                StubTests.XMapWindow(dpy, normal);
+                StubTests.XSync(dpy, false);
+                Send("on");                                                // other tests leave the pet off
+                Send("fullscreen", "on");                                  // and full screen off
+                Assert.True(Until(PetShown, 5000), "the pet never showed");
+
+                Send("fullscreen", "off");
+                Assert.True(Native.SetForegroundWindow(full));
+                Assert.True(Until(() => !PetShown(), 8000), "the pet stayed over a full-screen window");
+                Native.SetForegroundWindow(normal);
+                Assert.True(Until(PetShown, 8000), "the pet did not come back over a normal window");
+
+                Send("fullscreen", "on");
+                Native.SetForegroundWindow(full);
+                Thread.Sleep(5000);
+                Assert.True(PetShown(), "the pet hid over a full-screen window with fullscreen on");
+            }
+            finally { StubTests.XCloseDisplay(dpy); }
+        });
+    }
+
+    [Fact]
+    public void AHiddenPetWithoutATrayIconEndsAtStart()
     {
         Store.Write("0", "enabled");
         Store.Write("0", "menubar");
@@ -129,7 +178,7 @@ public class PetTests
     }
 
     [Fact]
-    public void A_double_click_plays_its_reaction_over_the_first_clicks()
+    public void ADoubleClickPlaysItsReactionOverTheFirstClicks()
     {
         var e = new BehaviorEngine { OneShotDuration = t => 1.0 };
         e.Bound.UnionWith(new[] { Trigger.Idle, Trigger.Click, Trigger.DoubleClick });

@@ -16,32 +16,40 @@ public class StubTests
     [Fact]
     public void AgentsListsABusyLookalikeWithItsCpuAndNothingWhenIdle()
     {
-        string idle = Line(Kit.Tool("agents").Out, "OpenCode");
-        Assert.Contains("○ OpenCode", idle);
-
-        // A shell copied (mode and all) under OpenCode's executable name, spinning.
-        string exe = Path.Combine(Kit.TempDir(), "opencode");
-        File.Copy("/bin/sh", exe);
-        var busy = Process.Start(new ProcessStartInfo(exe, "-c \"while :; do :; done\"") { UseShellExecute = false });
+        // An agent of the test's own in agents.txt, as a user adds one, so no other process
+        // on the machine can make it look busy.
+        string exe = Path.Combine(Kit.TempDir(), "lookalike-agent");
+        string profiles = Path.Combine(Store.PetDir, "agents.txt");
+        File.WriteAllText(profiles, "Lookalike | | /lookalike-agent | 8\n");
         try
         {
-            // Until its exec, the child is still a forked mono.
-            for (int i = 0; i < 50 && Native.ProcessPath((uint)busy.Id) != exe; i++) System.Threading.Thread.Sleep(20);
-            var r = Kit.Tool("agents");
-            string line = Line(r.Out, "OpenCode");
-            Assert.True(line.Contains("● OpenCode"), line);
-            Assert.True(int.Parse(Regex.Match(line, @"cpu:\s*(\d+)%").Groups[1].Value) >= 8, line);
-            Assert.Contains("At least one agent is working.", r.Out);
+            string idle = Line(Kit.Tool("agents").Out, "Lookalike");
+            Assert.Contains("○ Lookalike", idle);
+
+            // A shell copied (mode and all) under the agent's executable name, spinning.
+            File.Copy("/bin/sh", exe);
+            var busy = Process.Start(new ProcessStartInfo(exe, "-c \"while :; do :; done\"") { UseShellExecute = false });
+            try
+            {
+                // Until its exec, the child is still a forked mono.
+                for (int i = 0; i < 50 && Native.ProcessPath((uint)busy.Id) != exe; i++) System.Threading.Thread.Sleep(20);
+                var r = Kit.Tool("agents");
+                string line = Line(r.Out, "Lookalike");
+                Assert.True(line.Contains("● Lookalike"), line);
+                Assert.True(int.Parse(Regex.Match(line, @"cpu:\s*(\d+)%").Groups[1].Value) >= 8, line);
+                Assert.Contains("At least one agent is working.", r.Out);
+            }
+            finally { busy.Kill(); busy.WaitForExit(); }
         }
-        finally { busy.Kill(); busy.WaitForExit(); }
+        finally { File.Delete(profiles); }
     }
 
-    [DllImport("libX11.so.6")] static extern IntPtr XOpenDisplay(IntPtr name);
-    [DllImport("libX11.so.6")] static extern IntPtr XDefaultRootWindow(IntPtr dpy);
-    [DllImport("libX11.so.6")] static extern IntPtr XCreateSimpleWindow(IntPtr dpy, IntPtr parent, int x, int y, uint w, uint h, uint border, UIntPtr fg, UIntPtr bg);
-    [DllImport("libX11.so.6")] static extern int XMapWindow(IntPtr dpy, IntPtr w);
-    [DllImport("libX11.so.6")] static extern int XSync(IntPtr dpy, bool discard);
-    [DllImport("libX11.so.6")] static extern int XCloseDisplay(IntPtr dpy);
+    [DllImport("libX11.so.6")] internal static extern IntPtr XOpenDisplay(IntPtr name);
+    [DllImport("libX11.so.6")] internal static extern IntPtr XDefaultRootWindow(IntPtr dpy);
+    [DllImport("libX11.so.6")] internal static extern IntPtr XCreateSimpleWindow(IntPtr dpy, IntPtr parent, int x, int y, uint w, uint h, uint border, UIntPtr fg, UIntPtr bg);
+    [DllImport("libX11.so.6")] internal static extern int XMapWindow(IntPtr dpy, IntPtr w);
+    [DllImport("libX11.so.6")] internal static extern int XSync(IntPtr dpy, bool discard);
+    [DllImport("libX11.so.6")] internal static extern int XCloseDisplay(IntPtr dpy);
 
     [Fact]
     public void LedgesListsTheTopOfAnOpenXWindow()

@@ -90,7 +90,7 @@ public sealed class WindowTests : IDisposable
             Pump(() => form.Visible && !Get<bool>(form, "catalogLoading"));
             test(form);
         }
-        finally { form.Close(); form.Dispose(); }
+        finally { form.Close(); form.Dispose(); Application.DoEvents(); }
     }
 
     static void Reload(ManagerForm m) { Call(m, "Reload", true); Application.DoEvents(); }
