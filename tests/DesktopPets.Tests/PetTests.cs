@@ -123,13 +123,6 @@ public class PetTests
         return shown;
     }
 
-    static bool Until(Func<bool> done, int ms)
-    {
-        var clock = Stopwatch.StartNew();
-        while (!done() && clock.ElapsedMilliseconds < ms) Thread.Sleep(100);
-        return done();
-    }
-
     [Fact]
     public void APetHidesOverAFocusedFullScreenWindowOnlyWithFullscreenOff()
     {
@@ -147,13 +140,13 @@ public class PetTests
                 StubTests.XSync(dpy, false);
                 Send("on");                                                // other tests leave the pet off
                 Send("fullscreen", "on");                                  // and full screen off
-                Assert.True(Until(PetShown, 5000), "the pet never showed");
+                Assert.True(WindowTests.Pump(PetShown, 5000), "the pet never showed");
 
                 Send("fullscreen", "off");
                 Assert.True(Native.SetForegroundWindow(full));
-                Assert.True(Until(() => !PetShown(), 8000), "the pet stayed over a full-screen window");
+                Assert.True(WindowTests.Pump(() => !PetShown(), 8000), "the pet stayed over a full-screen window");
                 Native.SetForegroundWindow(normal);
-                Assert.True(Until(PetShown, 8000), "the pet did not come back over a normal window");
+                Assert.True(WindowTests.Pump(PetShown, 8000), "the pet did not come back over a normal window");
 
                 Send("fullscreen", "on");
                 Native.SetForegroundWindow(full);

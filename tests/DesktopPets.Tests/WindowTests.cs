@@ -42,7 +42,7 @@ public sealed class WindowTests : IDisposable
     static T Get<T>(object o, string field) => (T)o.GetType().GetField(field, Any).GetValue(o);
     static object Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, Any).Invoke(o, args);
 
-    static bool Pump(Func<bool> done, int ms = 20000)
+    internal static bool Pump(Func<bool> done, int ms = 20000)
     {
         var clock = Stopwatch.StartNew();
         while (!done() && clock.ElapsedMilliseconds < ms) { Application.DoEvents(); Thread.Sleep(20); }
