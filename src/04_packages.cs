@@ -102,7 +102,8 @@ internal static class Packages
         string fromName = Pets.Slug(Path.GetFileNameWithoutExtension(file));
         try
         {
-            using (ZipArchive zip = new ZipArchive(File.OpenRead(file), ZipArchiveMode.Read))
+            using (FileStream stream = File.OpenRead(file))
+            using (ZipArchive zip = new ZipArchive(stream, ZipArchiveMode.Read))
             {
                 Dictionary<string, ZipArchiveEntry> entries = PetEntries(zip);
 
@@ -359,7 +360,8 @@ internal static class Packages
         try
         {
             Directory.CreateDirectory(staging);
-            using (ZipArchive zip = new ZipArchive(File.OpenRead(p.FilePath), ZipArchiveMode.Read))
+            using (FileStream stream = File.OpenRead(p.FilePath))
+            using (ZipArchive zip = new ZipArchive(stream, ZipArchiveMode.Read))
             {
                 foreach (KeyValuePair<string, ZipArchiveEntry> f in PetEntries(zip))
                 {

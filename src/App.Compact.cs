@@ -111,6 +111,7 @@ internal sealed class CrewCard : Panel
         // instead of at the far end.
         title.Width = Math.Min(TextRenderer.MeasureText(title.Text, Ui.Heading).Width + Ui.Px(6), room);
         badge.Location = new Point(title.Right + Ui.Px(6), title.Top + Ui.Px(1));
+        badge.Visible &= liveText == null;
         liveRect = liveText != null ? new Rectangle(title.Right + Ui.Px(6), title.Top + Ui.Px(1), liveW - Ui.Px(8), Ui.Px(22)) : Rectangle.Empty;
         // The subtitle stops at whichever row reaches further left, and is never narrower than
         // 80px.

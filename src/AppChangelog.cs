@@ -41,9 +41,11 @@ static class AppChangelog
                 continue;
             }
             if (!current) continue;
-            // Leading -, * or • markers are stripped. Lines that end up empty, like blank lines,
-            // are dropped.
-            string note = line.Trim().TrimStart('-', '*', '•').Trim();
+            // Only bullets count: a -, * or • marker and a space, which are stripped. Other lines,
+            // like sub-headings, and bullets that end up empty are dropped.
+            string note = line.Trim();
+            if (note.Length < 2 || "-*•".IndexOf(note[0]) < 0 || !char.IsWhiteSpace(note[1])) continue;
+            note = note.Substring(2).Trim();
             if (note.Length > 0) notes.Add(note);
         }
         return notes;

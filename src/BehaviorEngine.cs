@@ -48,6 +48,8 @@ sealed class BehaviorEngine
         keyTimes.RemoveAll(k => now - k > 2.0);
 
         if (s.AgentWorking) lastAgent = now;
+        // Cleared on every sample away from the pet, even one that an earlier reaction answers.
+        if (!s.MouseOverPet) hoverSince = null;
 
         // Sleep persists until input; agent activity breaks it too when the agent state is bound.
         if (Sleeping)
@@ -126,7 +128,6 @@ sealed class BehaviorEngine
             if (now - since >= Config.HoverDelay && now - lastHover >= Config.HoverCooldown)
             { lastHover = now; if (StartOneShot(Trigger.Hover, now)) return PetMode.Once(Trigger.Hover); }
         }
-        else hoverSince = null;
 
         if (Walking != 0) return PetMode.Loop(Walking < 0 ? Trigger.WalkLeft : Trigger.WalkRight);
         // Nothing else is asking, so the pet looks toward a recently moved cursor.

@@ -340,12 +340,16 @@ internal static class PetLines {
         lock (random) return pool[random.Next(pool.Count)];
     }
     public static void Save(string petId, SpeechKind kind, List<string> lines) {
-        // Keys the user never edited stay out of the file.
-        Dictionary<string, object> file = Custom(petId) ?? new Dictionary<string, object>();
+        string path = CustomFile(petId);
+        // Keys the user never edited stay out of the file. A file that exists but can't be read is
+        // not written over: removing from it is left undone, as its kinds fall back anyway, and
+        // adding to it is refused.
+        Dictionary<string, object> file = Custom(petId);
+        if (file == null && File.Exists(path)) { if (lines == null) { return; } throw new PetError(path + " can't be read; fix or remove it first"); }
+        file = file ?? new Dictionary<string, object>();
         // A null list removes the kind so it falls back to the defaults, while an empty list is
         // stored and silences it.
         if (lines == null) { file.Remove(Key(kind)); } else { file[Key(kind)] = lines.Cast<object>().ToList(); }
-        string path = CustomFile(petId);
         // With no kinds left the file is deleted, so the pet reverts fully to the defaults.
         if (file.Count == 0) { try { File.Delete(path); } catch { } return; }
         Directory.CreateDirectory(Path.GetDirectoryName(path));

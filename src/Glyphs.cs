@@ -22,8 +22,8 @@ internal static class BubbleShapes
                 using (var path = new GraphicsPath())
                 {
                     // The body fills the top 64% of the box and the tail reaches down to 96%.
-                    path.AddPath(Ui.Round(new RectangleF(x + w * 0.04f, y + h * 0.06f,
-                        w * 0.92f, h * 0.64f), Math.Max(3, h * 0.2f)), false);
+                    using (var body = Ui.Round(new RectangleF(x + w * 0.04f, y + h * 0.06f,
+                        w * 0.92f, h * 0.64f), Math.Max(3, h * 0.2f))) path.AddPath(body, false);
                     path.AddPolygon(new[] { new PointF(x + w * 0.2f, y + h * 0.66f),
                         new PointF(x + w * 0.44f, y + h * 0.66f),
                         new PointF(x + w * 0.18f, y + h * 0.96f) });

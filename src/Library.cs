@@ -226,7 +226,7 @@ internal static class Library
                     say("  Imported sheet from library: " + id);
                     added = true;
                 }
-                catch { }
+                catch (Exception ex) { say(string.Format("  Could not import sheet '{0}' from the library: {1}", id, ex.Message)); }
             }
         }
 

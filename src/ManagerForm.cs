@@ -2354,6 +2354,8 @@ sealed class ManagerForm : Form
         // The tiles are rebuilt from scratch; the dictionary only ever holds tiles that are
         // currently shown.
         libraryTiles.Clear();
+        // The old tiles are disposed below; the tooltip must let go of them too.
+        tips.RemoveAll();
         int shown = 0;
         foreach (var pet in catalog)
         {
@@ -2969,7 +2971,8 @@ sealed class ManagerForm : Form
         var sleepField = new ComboField(sleepBox, "Fall asleep after no input for") { Width = Ui.Px(170) };
         sleepBox.SelectedIndexChanged += delegate
         {
-            if (!loadingSettings && sleepBox.SelectedIndex >= 0)
+            // The custom item has no value of its own, so picking it sends nothing.
+            if (!loadingSettings && sleepBox.SelectedIndex >= 0 && sleepBox.SelectedIndex < sleepValues.Length)
             {
                 Cli("sleep-after", sleepValues[sleepBox.SelectedIndex]);
             }

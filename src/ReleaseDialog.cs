@@ -109,8 +109,10 @@ internal sealed class ReleaseDialog : Form {
                 });
             } catch (Exception ex) { error = ex.Message; }
             // Runs whether the download succeeded or threw, so the buttons are always re-enabled
-            // or the dialog closes.
-            BeginInvoke(new Action(delegate { Finish(file, error); }));
+            // or the dialog closes. BeginInvoke throws when the dialog was closed meanwhile,
+            // which is swallowed.
+            try { BeginInvoke(new Action(delegate { Finish(file, error); })); }
+            catch (InvalidOperationException) { }
         }) { IsBackground = true }.Start();
     }
 

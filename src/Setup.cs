@@ -158,6 +158,7 @@ sealed class SetupForm : Form
     readonly AccentCheck startBox, pathBox;
     readonly PillButton installButton, cancelButton;
     readonly Label status;
+    bool installing;
 
     public SetupForm()
     {
@@ -224,6 +225,8 @@ sealed class SetupForm : Form
         Load += delegate { installButton.Location = new Point(ClientSize.Width - Ui.Px(28) - installButton.Width, ClientSize.Height - Ui.Px(24) - installButton.Height); cancelButton.Location = new Point(installButton.Left - Ui.Px(10) - cancelButton.Width, installButton.Top); };
 
         Controls.AddRange(new Control[] { hero, folder, startBox, startText, pathBox, pathText, where, status, installButton, cancelButton });
+        // Like Cancel, the close box waits while the install runs, so it is never cut off midway.
+        FormClosing += delegate(object s, FormClosingEventArgs e) { if (installing) e.Cancel = true; };
     }
 
     void StartInstall()
@@ -231,6 +234,7 @@ sealed class SetupForm : Form
         // Every input is disabled first, so the install cannot start twice and the options cannot
         // change while it runs.
         installButton.Enabled = cancelButton.Enabled = startBox.Enabled = pathBox.Enabled = false;
+        installing = true;
         // The checkbox values are read here on the UI thread. The worker must not touch the
         // controls.
         bool start = startBox.Checked, path = pathBox.Checked;
@@ -251,8 +255,8 @@ sealed class SetupForm : Form
             // disabled state.
             BeginInvoke(new Action(delegate { Finish(failure); }));
         });
-        // As a background thread, it does not keep the process alive if the window is closed
-        // mid-install.
+        // As a background thread, it does not keep the process alive; the window stays open until
+        // it is done.
         worker.IsBackground = true;
         worker.SetApartmentState(ApartmentState.STA);
         worker.Start();
@@ -260,6 +264,7 @@ sealed class SetupForm : Form
 
     void Finish(Exception failure)
     {
+        installing = false;
         if (failure != null)
         {
             status.ForeColor = Ui.Red;

@@ -345,7 +345,7 @@ internal static class SiteAccount
             if (!again && sameUser && J.Str(marker, "stamp") == stamp) { WriteMarker(dir, userId, quick, stamp, J.Str(marker, "result")); report.Unchanged++; continue; }
             Reply send;
             try { send = Upload(user, id); }
-            catch (Exception e) { report.Problems.Add(Pets.DisplayName(id) + ": " + e.Message); WriteMarker(dir, userId, quick, stamp, "not-a-pet"); continue; }
+            catch (Exception e) { report.Problems.Add(Pets.DisplayName(id) + ": " + e.Message); if (e is PetError) WriteMarker(dir, userId, quick, stamp, "not-a-pet"); continue; }
             if (send.Status == 200) { report.Shared++; WriteMarker(dir, userId, quick, stamp, "shared"); }
             else if (send.Status == 409 && send.Code == "in_library") { report.AlreadyInLibrary++; WriteMarker(dir, userId, quick, stamp, "in-library"); }
             else if (send.Status == 400 || send.Status == 413) { report.Problems.Add(Pets.DisplayName(id) + ": " + send.Message("not accepted")); WriteMarker(dir, userId, quick, stamp, "refused"); continue; }   // refused as it stands: not worth retrying alone

@@ -134,7 +134,17 @@ public sealed class WindowTests : IDisposable
 
         string kept = Kit.NewPet("keeper");
         Assert.Equal("Reinstall", SetupButton());
-        Setup.Install(false, false, delegate { });
+        using (var setup = new SetupForm())
+        {
+            setup.Show();
+            foreach (var box in All(setup).OfType<AccentCheck>()) box.Checked = false;
+            Button(setup, "Reinstall").PerformClick();
+            setup.Close();   // the close box while it installs: the window stays until it is done
+            Assert.True(setup.Visible);
+            Assert.True(Pump(() => !setup.Visible, 30000));
+        }
+        Assert.True(Pump(() => Managers().Any(), 10000), "the manager did not open");
+        foreach (var p in Managers()) try { p.Kill(); } catch { }
         Assert.Null(RunValue());
         Assert.DoesNotContain(Setup.InstallDir, UserPath().Split(';'));
         Assert.Null(Read("start_when_ready"));
@@ -316,6 +326,14 @@ public sealed class WindowTests : IDisposable
             Assert.StartsWith("Saved.", Toast(m));
             Answering(() => Button(Get<Control>(m, "editPage"), "Reset to the pet's own lines").PerformClick());
             Assert.False(File.Exists(saved) && PetLines.Custom("talker").Count > 0);
+
+            // A lines file that can't be read is not written over.
+            File.WriteAllText(saved, "{ broken");
+            Call(m, "ShowEdit", "talker");
+            composer.Text = "Kept out";
+            var refused = Answering(() => Button(Get<Control>(m, "editPage"), "Add line").PerformClick());
+            Assert.Contains(refused, a => a.Contains("Couldn't save the lines"));
+            Assert.Equal("{ broken", File.ReadAllText(saved));
         });
     }
 
@@ -356,6 +374,13 @@ public sealed class WindowTests : IDisposable
             var sleep = Get<ComboBox>(m, "sleepBox");
             sleep.SelectedIndex = 0;
             Assert.Equal("0", Read("sleep_minutes") ?? "0");
+            // A stored time that no preset matches gets a custom item; taking a preset and then
+            // that item again keeps the preset.
+            Store.Write("7", "sleep_minutes");
+            Call(m, "LoadSettings");
+            sleep.SelectedIndex = 1;
+            sleep.SelectedIndex = sleep.Items.Count - 1;
+            Assert.Equal("0.5", Read("sleep_minutes"));
             Get<ComboBox>(m, "areaBox").SelectedIndex = 1;
             Assert.Equal(WanderAreas.Raw(WanderAreas.All[1]), Read("wander_area"));
             Get<Segmented>(m, "speedBox").Selected = 2;
