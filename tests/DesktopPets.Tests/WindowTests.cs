@@ -378,9 +378,9 @@ public sealed class WindowTests : IDisposable
             // that item again keeps the preset.
             Store.Write("7", "sleep_minutes");
             Call(m, "LoadSettings");
-            sleep.SelectedIndex = 1;
+            sleep.SelectedIndex = 0;
             sleep.SelectedIndex = sleep.Items.Count - 1;
-            Assert.Equal("0.5", Read("sleep_minutes"));
+            Assert.Equal("0", Read("sleep_minutes"));
             Get<ComboBox>(m, "areaBox").SelectedIndex = 1;
             Assert.Equal(WanderAreas.Raw(WanderAreas.All[1]), Read("wander_area"));
             Get<Segmented>(m, "speedBox").Selected = 2;
