@@ -225,7 +225,8 @@ sealed class SetupForm : Form
         Load += delegate { installButton.Location = new Point(ClientSize.Width - Ui.Px(28) - installButton.Width, ClientSize.Height - Ui.Px(24) - installButton.Height); cancelButton.Location = new Point(installButton.Left - Ui.Px(10) - cancelButton.Width, installButton.Top); };
 
         Controls.AddRange(new Control[] { hero, folder, startBox, startText, pathBox, pathText, where, status, installButton, cancelButton });
-        // Like Cancel, the close box waits while the install runs, so it is never cut off midway.
+        // Like the disabled Cancel, the close box does nothing while the install runs, so the install
+        // is never cut off midway.
         FormClosing += delegate(object s, FormClosingEventArgs e) { if (installing) e.Cancel = true; };
     }
 
