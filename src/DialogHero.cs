@@ -1,7 +1,6 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using PetsMacro;
 
 /// <summary>
 /// Night-style header band docked at the top of a dialog, with the logo, a title and a subtitle.

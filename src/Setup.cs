@@ -9,7 +9,6 @@ using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Threading;
 using System.Windows.Forms;
-using PetsMacro;
 
 /// <summary>
 /// Custom-drawn pill button. It implements IButtonControl so a form can use it as its AcceptButton
