@@ -795,7 +795,7 @@ Your ZenneVel account (pets you make are sent for review; the best join the libr
         string output = args.Option("out");
         // The installed pet with no --out goes through CreateFromInstalled; a loose folder or an
         // explicit output path is packed into a file and read back.
-        PetPackage made = output == null && folder == PetPack.DirectoryFor(id) ? Packages.CreateFromInstalled(id, args.Option("version"), args.Option("author"), args.Option("description")) : Packages.Read(Packages.Create(folder, output != null ? Store.FullPath(output) : Path.Combine(Packages.Dir, id + ".petpkg"), id, args.Option("version"), args.Option("author"), args.Option("description")));
+        PetPackage made = output == null && folder == PetPack.DirectoryFor(id) ? Packages.CreateFromInstalled(id, args.Option("version"), args.Option("author"), args.Option("description")) : Packages.Read(Packages.Create(folder, output != null ? Store.FullPath(output) : Path.Combine(Packages.Dir, id + Packages.Extension), id, args.Option("version"), args.Option("author"), args.Option("description")));
         Console.WriteLine("Made {0} ({1} v{2}): {3}", made.Name, made.Id, made.Version, made.FilePath);
     }
 
@@ -1006,18 +1006,18 @@ Your ZenneVel account (pets you make are sent for review; the best join the libr
                     MakePackage(rest);
                     break;
                 case "version": case "--version":
-                    Console.WriteLine("Desktop Pets 1.4.0");
+                    Console.WriteLine("Desktop Pets {0}", AppVersion.Value);
                     break;
                 case "check-update": case "update":
                 {
                     AppRelease release = AppUpdates.Check();
                     if (release == null)
                     {
-                        Console.WriteLine("Desktop Pets {0} is the newest version.", "1.4.0");
+                        Console.WriteLine("Desktop Pets {0} is the newest version.", AppVersion.Value);
                     }
                     else
                     {
-                        Console.WriteLine("Desktop Pets {0} is available (you have {1}):", release.Version, "1.4.0");
+                        Console.WriteLine("Desktop Pets {0} is available (you have {1}):", release.Version, AppVersion.Value);
                         foreach (string note in release.Notes)
                         {
                             Console.WriteLine("  • " + note);
