@@ -452,10 +452,10 @@ Your ZenneVel account (pets you make are sent for review; the best join the libr
             case "quiet": ToggleSetting("bubbles_quiet", value, "0", "Quiet mode: AI updates only"); break;
             case "often":
                 // Fail throws, so SetSetting is reached only with one of the listed values.
-                if (!Enumerable.Contains(new string[] { "rarely", "sometimes", "often" }, value)) { Fail("Expected rarely, sometimes or often."); }
+                if (!new[] { "rarely", "sometimes", "often" }.Contains(value)) { Fail("Expected rarely, sometimes or often."); }
                 SetSetting("bubbles_often", value); Request("reload"); Console.WriteLine("Talks: " + value); break;
             case "size":
-                if (!Enumerable.Contains(new string[] { "small", "medium", "large" }, value)) { Fail("Expected small, medium or large."); }
+                if (!new[] { "small", "medium", "large" }.Contains(value)) { Fail("Expected small, medium or large."); }
                 SetSetting("bubbles_size", value); Request("reload"); Console.WriteLine("Bubble size: " + value); break;
             case "seconds":
                 double? seconds = Store.ParseDouble(value);
@@ -546,7 +546,7 @@ Your ZenneVel account (pets you make are sent for review; the best join the libr
         bool yes = args.Contains("--yes") || args.Contains("-y");
         // The first argument that is not a yes flag is the pet ID, so the flag may come before or
         // after it.
-        string id = Enumerable.FirstOrDefault(args, (string a) => { return a != "--yes" && a != "-y"; });
+        string id = args.FirstOrDefault(a => a != "--yes" && a != "-y");
         if (id == null || !File.Exists(Path.Combine(PetPack.DirectoryFor(id), "pet.json")))
         {
             if (id != null)
@@ -624,7 +624,7 @@ Your ZenneVel account (pets you make are sent for review; the best join the libr
         if (!pack.Animations.ContainsKey(name))
         {
             // Names are listed in ordinal order so the output is stable.
-            Fail(string.Format("No animation '{0}'. Have: {1}", name, string.Join(" ", Enumerable.OrderBy(pack.Animations.Keys, (string k) => k, StringComparer.Ordinal))));
+            Fail(string.Format("No animation '{0}'. Have: {1}", name, string.Join(" ", pack.Animations.Keys.OrderBy(k => k, StringComparer.Ordinal))));
         }
         Request("play " + name);
     }
@@ -751,7 +751,7 @@ Your ZenneVel account (pets you make are sent for review; the best join the libr
             string state = PetLibrary.State(pet, installed);
             // Anything not "new" is assumed to have an installed package with the same ID; First
             // throws otherwise.
-            bool enabled = state != "new" && Packages.IsEnabled(installed.First((PetPackage p) => p.Id == pet.Id));
+            bool enabled = state != "new" && Packages.IsEnabled(installed.First(p => p.Id == pet.Id));
             // Size is shown in MiB: 1,572,864 bytes gives "1.5 MB".
             Console.WriteLine("  {0} {1} {2} v{3} {4,6:0.0} MB  {5}", enabled ? "●" : " ", pet.Id.PadRight(22), pet.Name.PadRight(22), pet.Version.PadRight(5), pet.Size / 1048576.0, state == "new" ? "pet_wp get " + pet.Id : state == "update" ? "update: pet_wp get " + pet.Id : "downloaded");
         }
@@ -773,7 +773,7 @@ Your ZenneVel account (pets you make are sent for review; the best join the libr
     static void MakePackage(List<string> rest)
     {
         ToolArgs args = new ToolArgs(rest, new string[0]);
-        string positional = Enumerable.FirstOrDefault(args.Positional);
+        string positional = args.Positional.FirstOrDefault();
         string folder;
         string id;
         if (positional != null && Directory.Exists(Store.FullPath(positional)) && File.Exists(Path.Combine(Store.FullPath(positional), "pet.json")))
@@ -961,7 +961,7 @@ Your ZenneVel account (pets you make are sent for review; the best join the libr
                     {
                         Fail("Usage: pet_wp get <pet>   (see: pet_wp library)");
                     }
-                    LibraryPet match = Enumerable.FirstOrDefault(PetLibrary.Catalog(), (LibraryPet p) => p.Id == a1);
+                    LibraryPet match = PetLibrary.Catalog().FirstOrDefault(p => p.Id == a1);
                     if (match == null)
                     {
                         Fail(string.Format("No pet '{0}' in the library (see: pet_wp library).", a1));
