@@ -526,7 +526,7 @@ internal static class SelfTest {
             Check("timeouts and dropped connections are tried again",
                   PetLibrary.WorthRetrying(new System.Net.WebException("t", System.Net.WebExceptionStatus.Timeout)) &&
                   PetLibrary.WorthRetrying(new System.Net.WebException("c", System.Net.WebExceptionStatus.ConnectionClosed)) &&
-                  PetLibrary.WorthRetrying(new System.IO.IOException("r")));
+                  PetLibrary.WorthRetrying(new IOException("r")));
             Check("other errors are not tried again", !PetLibrary.WorthRetrying(new PetError("no such pet")));
             Check("strings and nulls survive a round trip",
                   Json.Write(Json.Parse(text)) == text && text.Contains("\\\"G5\\\"") && text.Contains("null"));

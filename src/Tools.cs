@@ -301,7 +301,7 @@ internal static class Tools
         if (raw == null)
             throw new PetError("cannot read image: " + source);
 
-        var displayName = name ?? System.IO.Path.GetFileNameWithoutExtension(source);
+        var displayName = name ?? Path.GetFileNameWithoutExtension(source);
         var requested = requestedID ?? Pets.Slug(displayName);
         var dir = PetPack.DirectoryFor(requested);
         // A pet that already exists is refused unless --replace is given, and a replacement takes
@@ -323,7 +323,7 @@ internal static class Tools
         // Frames are counted from the left until the first cell with no visible pixels (alpha
         // threshold 16), so a blank cell in the middle of a row ends the animation there. A row
         // that starts blank counts 0 and produces no animation.
-        System.Func<int, int> countRow = row =>
+        Func<int, int> countRow = row =>
         {
             int n = 0;
             // Both bounds are checked so that a partial cell at the right or bottom edge is never
@@ -756,11 +756,11 @@ internal static class Tools
                             // SourceCopy writes pixels and alpha unchanged and skips blending. It
                             // is switched back so that scaled frames blend normally.
                             g.CompositingMode = CompositingMode.SourceCopy;
-                            g.DrawImage((Image)frame, dest, 0, 0, dw, dh, GraphicsUnit.Pixel);
+                            g.DrawImage(frame, dest, 0, 0, dw, dh, GraphicsUnit.Pixel);
                             g.CompositingMode = CompositingMode.SourceOver;
                         }
                         else
-                            g.DrawImage((Image)frame, dest, 0, 0, rect.Width, rect.Height, GraphicsUnit.Pixel);
+                            g.DrawImage(frame, dest, 0, 0, rect.Width, rect.Height, GraphicsUnit.Pixel);
                     }
                 }
             }
@@ -855,7 +855,7 @@ internal static class Tools
         Console.WriteLine();
         Console.WriteLine("  Extras");
         // Only the first animation bound to a trigger is checked for a bubble or a typing effect.
-        System.Func<Trigger, AnimationSpec> spec = t => pack.BehaviorList(t).Count == 0 ? null
+        Func<Trigger, AnimationSpec> spec = t => pack.BehaviorList(t).Count == 0 ? null
             : pack.Animations.TryGetValue(pack.BehaviorList(t)[0], out var s) ? s : null;
         var sleep = spec(Trigger.Sleep);
         bool bubble = sleep?.Bubble != null;
@@ -928,7 +928,7 @@ internal static class Tools
                 orphanSheet = sheet;
         });
         if (orphanSheet != null)
-            try { System.IO.File.Delete(System.IO.Path.Combine(PetPack.DirectoryFor(id), orphanSheet)); }
+            try { File.Delete(Path.Combine(PetPack.DirectoryFor(id), orphanSheet)); }
             catch { }
         Console.WriteLine($"Removed '{name}'.");
     }
@@ -998,7 +998,7 @@ internal static class Tools
                     {
                         var cell = new RectangleF((float)(20 + i * (width2 + 4)), (float)y, (float)width2, (float)height2);
                         g.FillRectangle(Brushes.White, cell);
-                        g.DrawImage((Image)row.Item2[i].Image, cell);
+                        g.DrawImage(row.Item2[i].Image, cell);
                     }
                     y += height2 + 14;
                 }
@@ -1050,7 +1050,7 @@ internal static class Tools
                 g.Clear(background);
                 g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
                 for (int i = 0; i < other.Count; i++)
-                    g.DrawImage((Image)other[i].Image, i % per * unit, i / per * unit,
+                    g.DrawImage(other[i].Image, i % per * unit, i / per * unit,
                                 (int)pack.Cell.W, (int)pack.Cell.H);
                 g.DrawString(pack.Name + " plays on", title, Brushes.White, 4, rows2 * unit + 4);
                 g.DrawString("typing, agent, done", title, sub, 240, rows2 * unit + 4);
@@ -1073,7 +1073,7 @@ internal static class Tools
                         g.Clear(background);
                         g.DrawString(pack.Name + "  ·  " + s.Item1, title, Brushes.White,
                                      new RectangleF(0, 14, width, 30), centred);
-                        g.DrawImage((Image)f.Image, new Rectangle((width - w) / 2, 50, w, h));
+                        g.DrawImage(f.Image, new Rectangle((width - w) / 2, 50, w, h));
                         g.DrawString(s.Item2, cap, sub, new RectangleF(10, height - 34, width - 20, 24), centred);
                         gif.Add(canvas, s.Item4);
                     }
