@@ -993,14 +993,14 @@ internal static class Tools
                 {
                     g.DrawString(row.Item1, label, muted, 20, (float)(y + 4));
                     y += 24;
-                    double width2 = row.Item3.W * 0.5, height2 = row.Item3.H * 0.5;
+                    double halfWidth = row.Item3.W * 0.5, halfHeight = row.Item3.H * 0.5;
                     for (int i = 0; i < row.Item2.Count; i++)
                     {
-                        var cell = new RectangleF((float)(20 + i * (width2 + 4)), (float)y, (float)width2, (float)height2);
+                        var cell = new RectangleF((float)(20 + i * (halfWidth + 4)), (float)y, (float)halfWidth, (float)halfHeight);
                         g.FillRectangle(Brushes.White, cell);
                         g.DrawImage(row.Item2[i].Image, cell);
                     }
-                    y += height2 + 14;
+                    y += halfHeight + 14;
                 }
             }
             bitmap.Save(path, ImageFormat.Png);
@@ -1034,14 +1034,14 @@ internal static class Tools
         if (pack.LookFrames.Count > 0)
             list.Add(Tuple.Create("look", "follows the mouse, all the way round", pack.LookFrames, 30));
         // Each distinct frame once.
-        var other = list.SelectMany(s => s.Item3).Distinct().ToList();
+        var frames = list.SelectMany(s => s.Item3).Distinct().ToList();
 
         // One canvas for every frame, 1:1.
         int unit = (int)Math.Max(pack.Cell.W, pack.Cell.H);
         // The atlas grid is close to square, e.g. 30 frames gives 6 per row and 5 rows.
-        int per = Math.Max(1, (int)Math.Ceiling(Math.Sqrt(other.Count)));
-        int rows2 = (other.Count + per - 1) / per;
-        using (var sheet = new Bitmap(per * unit, rows2 * unit + 40, PixelFormat.Format32bppArgb))
+        int per = Math.Max(1, (int)Math.Ceiling(Math.Sqrt(frames.Count)));
+        int rows = (frames.Count + per - 1) / per;
+        using (var sheet = new Bitmap(per * unit, rows * unit + 40, PixelFormat.Format32bppArgb))
         {
             using (var g = Graphics.FromImage(sheet))
             using (var title = new Font("Segoe UI", 20, FontStyle.Bold, GraphicsUnit.Pixel))
@@ -1049,11 +1049,11 @@ internal static class Tools
             {
                 g.Clear(background);
                 g.TextRenderingHint = TextRenderingHint.AntiAliasGridFit;
-                for (int i = 0; i < other.Count; i++)
-                    g.DrawImage(other[i].Image, i % per * unit, i / per * unit,
+                for (int i = 0; i < frames.Count; i++)
+                    g.DrawImage(frames[i].Image, i % per * unit, i / per * unit,
                                 (int)pack.Cell.W, (int)pack.Cell.H);
-                g.DrawString(pack.Name + " plays on", title, Brushes.White, 4, rows2 * unit + 4);
-                g.DrawString("typing, agent, done", title, sub, 240, rows2 * unit + 4);
+                g.DrawString(pack.Name + " plays on", title, Brushes.White, 4, rows * unit + 4);
+                g.DrawString("typing, agent, done", title, sub, 240, rows * unit + 4);
             }
 
             using (var gif = new GifWriter(path, width, height, sheet))
