@@ -259,8 +259,7 @@ internal static class SelfTest {
         Check("busy on another display: it searches, then shows off a move",
               e.Update(S(4, mouse: 0.1, elsewhere: true)) == Loop(Trigger.Search) &&
               e.Update(S(9, key: 0.1, mouse: 0.1, elsewhere: true)) == Once(Trigger.Fidget));
-        string why = "and your work over there doesn't cut it short";
-        Check(why, e.Update(S(9.3, key: 0, mouse: 0, elsewhere: true)) == Once(Trigger.Fidget));
+        Check("and your work over there doesn't cut it short", e.Update(S(9.3, key: 0, mouse: 0, elsewhere: true)) == Once(Trigger.Fidget));
 
         Check("moves get a mood from their name", Tricks.MoodOf("reading") == Tricks.Mood.Calm &&
               Tricks.MoodOf("tea") == Tricks.Mood.Calm && Tricks.MoodOf("peace_sign") == Tricks.Mood.Cheer &&
@@ -397,9 +396,9 @@ internal static class SelfTest {
         // The process id keeps two runs at the same time from sharing or deleting each other's
         // scratch folder. The finally block below removes it, and it swallows a failed delete so
         // cleanup can't hide the test results.
-        var base_ = Path.Combine(Path.GetTempPath(), "wp_pet_selftest_" + Process.GetCurrentProcess().Id);
+        var scratch = Path.Combine(Path.GetTempPath(), "wp_pet_selftest_" + Process.GetCurrentProcess().Id);
         try {
-            var statusDir = Path.Combine(base_, "status");
+            var statusDir = Path.Combine(scratch, "status");
             Directory.CreateDirectory(statusDir);
             Action<string, string, int> write = (name, status, pid) =>
                 File.WriteAllText(Path.Combine(statusDir, name),
@@ -466,7 +465,7 @@ internal static class SelfTest {
             Check("a line with nothing to watch is rejected", AgentProfile.Parse("Nothing") == null);
 
             // Hidden folders have to count.
-            var watched = Path.Combine(base_, "agent");
+            var watched = Path.Combine(scratch, "agent");
             Directory.CreateDirectory(Path.Combine(watched, ".hidden"));
             var written = Path.Combine(watched, ".hidden", "log.jsonl");
             File.WriteAllText(written, "x");
@@ -477,7 +476,7 @@ internal static class SelfTest {
             Check("a missing path has no age", Agents.NewestWriteAge(new[] { @"C:\nonexistent\agent\path" }) == null);
 
             // "*" reaches into every workspace.
-            var projects = Path.Combine(base_, "glob");
+            var projects = Path.Combine(scratch, "glob");
             foreach (var p in new[] { "aaa", "bbb" }) Directory.CreateDirectory(Path.Combine(projects, p, "chatSessions"));
             File.WriteAllText(Path.Combine(projects, "bbb", "chatSessions", "s.jsonl"), "x");
             Check("a wildcard reaches into every workspace",
@@ -547,16 +546,16 @@ internal static class SelfTest {
                         int i = (y * sprites.Width + x) * 4;
                         sprites.Pixels[i] = 0; sprites.Pixels[i + 1] = 128; sprites.Pixels[i + 2] = 255; sprites.Pixels[i + 3] = 255;
                     }
-            var stripPath = Path.Combine(base_, "strip.png");
+            var stripPath = Path.Combine(scratch, "strip.png");
             sprites.WritePng(stripPath);
-            var wayol = Tools.BuildStrip(stripPath, new SizeD(192, 208), null, out int made);
+            var strip = Tools.BuildStrip(stripPath, new SizeD(192, 208), null, out int made);
             // The image is 768 px wide, which holds 4 cells. The fourth cell is empty, so 3 frames
             // of 192 px make 576.
-            Check("a 192×208 strip keeps its frames and drops empty ones", made == 3 && wayol.Width == 576);
+            Check("a 192×208 strip keeps its frames and drops empty ones", made == 3 && strip.Width == 576);
             Check("exact-size frames are copied untouched",
-                  wayol.AlphaAt(60, 48) == 255 && wayol.AlphaAt(59, 48) == 0 && wayol.Pixels[100 * 576 * 4 + 70 * 4 + 1] == 128);
+                  strip.AlphaAt(60, 48) == 255 && strip.AlphaAt(59, 48) == 0 && strip.Pixels[100 * 576 * 4 + 70 * 4 + 1] == 128);
 
-            var framesDir = Path.Combine(base_, "frames");
+            var framesDir = Path.Combine(scratch, "frames");
             Directory.CreateDirectory(framesDir);
             for (int f = 0; f < 2; f++) {
                 var frame = new RawImage(400, 400);
@@ -567,7 +566,7 @@ internal static class SelfTest {
             var fitted = Tools.BuildStrip(framesDir, new SizeD(192, 208), null, out made);
             Check("a folder of large frames is fitted into cells",
                   made == 2 && fitted.Height == 208 && fitted.AlphaAt(96, 207) > 0);
-        } finally { try { Directory.Delete(base_, true); } catch { } }
+        } finally { try { Directory.Delete(scratch, true); } catch { } }
 
         // ---- Pets installed on the machine ---------------------------------
         var installed = Pets.InstalledIDs();
