@@ -63,7 +63,7 @@ internal static class SiteAccount
         {
             Uri catalog; if (!Uri.TryCreate(PetLibrary.Url, UriKind.Absolute, out catalog))
             {
-                catalog = new Uri("https://zennevel.software/pets/library.json");
+                catalog = new Uri(PetLibrary.DefaultUrl);
             }
             return new Uri(catalog.GetLeftPart(UriPartial.Authority) + "/");
         }
