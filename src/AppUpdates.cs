@@ -8,7 +8,7 @@ using System.Security.Cryptography;
 internal static class AppUpdates
 {
     // the version of this build
-    public static string Current { get { return "1.4.0"; } }
+    public static string Current { get { return AppVersion.Value; } }
 
     // -1 / 0 / 1: is a older than b
     public static int Compare(string a, string b)
