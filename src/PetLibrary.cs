@@ -197,19 +197,19 @@ internal static class PetLibrary
                 foreach (var pet in catalog)
                 {
                     if (State(pet, local) != "update") { continue; }
-                    var mine2 = local.First(p => p.Id == pet.Id && p.Error == null);
-                    if (!SiteAccount.IsLibraryPackage(mine2.Sha)) { continue; }
+                    var installed = local.First(p => p.Id == pet.Id && p.Error == null);
+                    if (!SiteAccount.IsLibraryPackage(installed.Sha)) { continue; }
                     try
                     {
                         Download(pet, null, true);
-                        if (!Packages.IsEnabled(mine2)) { updated++; }   // a shown pet rebuilds itself below
+                        if (!Packages.IsEnabled(installed)) { updated++; }   // a shown pet rebuilds itself below
                     }
                     catch (Exception e) { Log.Write("Couldn't update " + pet.Name + ": " + e.Message); }
                 }
-                foreach (var mine2 in Packages.List())
+                foreach (var installed in Packages.List())
                 {
-                    if (mine2.Error != null || !Packages.IsEnabled(mine2) || !Packages.HasUpdate(mine2) || !SiteAccount.IsLibraryPackage(mine2.Sha)) { continue; }
-                    try { Packages.Enable(mine2, false, false); updated++; } catch (Exception e) { Log.Write("Couldn't update " + mine2.Name + ": " + e.Message); }
+                    if (installed.Error != null || !Packages.IsEnabled(installed) || !Packages.HasUpdate(installed) || !SiteAccount.IsLibraryPackage(installed.Sha)) { continue; }
+                    try { Packages.Enable(installed, false, false); updated++; } catch (Exception e) { Log.Write("Couldn't update " + installed.Name + ": " + e.Message); }
                 }
                 if (updated > 0) { Pets.Notify("reload"); }
             }
