@@ -235,7 +235,7 @@ internal sealed class MomentTabs : Control
 
     /// <summary>
     /// Indexed in the same order as Names, Lines and Kinds; callers set these and then call
-    /// Refresh2 to update the spoken name and the paint.
+    /// ShowCounts to update the spoken name and the paint.
     /// </summary>
     public readonly int[] Counts = new int[4];
     public readonly bool[] Dirty = new bool[4];
@@ -271,7 +271,7 @@ internal sealed class MomentTabs : Control
 
     public event EventHandler Changed;
 
-    public void Refresh2()
+    public void ShowCounts()
     {
         Announce();
         Invalidate();

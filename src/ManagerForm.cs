@@ -1150,7 +1150,7 @@ sealed class ManagerForm : Form
             List<string> was;
             momentTabs.Dirty[i] = savedLines.TryGetValue(EditKinds[i], out was) && !now.SequenceEqual(was);
         }
-        momentTabs.Refresh2();
+        momentTabs.ShowCounts();
     }
 
     void SelectMoment()
