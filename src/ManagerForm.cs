@@ -2361,7 +2361,7 @@ sealed class ManagerForm : Form
         {
             string state = PetLibrary.State(pet, packages);
             var mine = packages.FirstOrDefault(p => p.Id == pet.Id);
-            bool active_ = mine != null && Packages.IsEnabled(mine);
+            bool enabled = mine != null && Packages.IsEnabled(mine);
             string section = SectionOf(pet);
             if (!LibraryMatches(pet, section, mine != null)) continue;
             // Size is in bytes and shown in MiB, e.g. 3145728 gives " · 3.0 MB".
@@ -2375,11 +2375,11 @@ sealed class ManagerForm : Form
                 Description = pet.Description,
                 Details = detail,
                 KindName = KindOf(section),
-                Installed = active_,
+                Installed = enabled,
                 Navigate = NavigateTiles,
                 Ribbon = mine != null ? "Yours" : null,
                 StateName = state == "update" ? "update ready"
-                    : (active_ && pet.Id == active) ? "on your desktop"
+                    : (enabled && pet.Id == active) ? "on your desktop"
                     : mine != null ? "in your pets" : "not in your pets yet"
             };
             int percent;
@@ -2406,7 +2406,7 @@ sealed class ManagerForm : Form
                 tile.ActionText = "Update";
                 tile.Action = () => GetPet(pet);
             }
-            else if (!active_)
+            else if (!enabled)
             {
                 tile.ActionText = "Switch On";
                 tile.ActionPrimary = false;
@@ -2432,7 +2432,7 @@ sealed class ManagerForm : Form
                 tile.BadgeText = "Update";
                 tile.BadgeColor = Ui.Accent;
             }
-            else if (active_ && pet.Id == active)
+            else if (enabled && pet.Id == active)
             {
                 tile.BadgeText = "On desktop";
                 tile.BadgeColor = Ui.HC ? SystemColors.Highlight : Color.FromArgb(21, 128, 61);
