@@ -2031,9 +2031,7 @@ sealed class ManagerForm : Form
         if (Store.Read("start_when_ready") == "1")
         {
             Store.Clear("start_when_ready");
-            Action on = null;
-            on = new Action(() => SetPetOn(true));
-            BeginInvoke(on);
+            BeginInvoke(new Action(() => SetPetOn(true)));
         }
         return true;
     }
@@ -2750,8 +2748,7 @@ sealed class ManagerForm : Form
             string ext = Path.GetExtension(path).ToLowerInvariant();
             if (ext == ".petpkg")
             {
-                Action task = delegate { EnablePackage(Packages.Add(path)); };
-                Act(task);
+                Act(delegate { EnablePackage(Packages.Add(path)); });
             }
             else if (ext == ".png" || ext == ".webp" || ext == ".jpg" || ext == ".jpeg")
             {
@@ -2761,15 +2758,14 @@ sealed class ManagerForm : Form
             {
                 // A pet folder someone sent: package it so it is one file and a
                 // package shows in the list.
-                Action task = delegate
+                Act(delegate
                 {
                     // A trailing separator is trimmed so GetFileName returns the folder name
                     // instead of "".
                     string id = Pets.Slug(Path.GetFileName(path.TrimEnd('\\', '/')));
                     Packages.Create(path, Path.Combine(Packages.Dir, id + ".petpkg"), id, null, null, null);
                     EnablePackage(Packages.Read(Path.Combine(Packages.Dir, id + ".petpkg")));
-                };
-                Act(task);
+                });
             }
             else
             {
