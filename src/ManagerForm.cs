@@ -2448,8 +2448,7 @@ sealed class ManagerForm : Form
             {
                 foreach (var tab in libraryTiles.Values)
                 {
-                    // Cast to object for a reference comparison between tiles.
-                    tab.TabStop = tab == (object)tile;
+                    tab.TabStop = tab == tile;
                 }
             };
             libraryTiles[pet.Id] = tile;
@@ -2536,13 +2535,11 @@ sealed class ManagerForm : Form
                 catch (Exception) { }
                 if (image != null)
                 {
-                    // Copied per iteration so each queued delegate keeps its own pet.
-                    var pet_ = pet;
                     BeginInvoke(new Action(delegate
                     {
-                        previews[pet_.Id] = image;
+                        previews[pet.Id] = image;
                         PetTile tile;
-                        if (libraryTiles.TryGetValue(pet_.Id, out tile) && !tile.IsDisposed)
+                        if (libraryTiles.TryGetValue(pet.Id, out tile) && !tile.IsDisposed)
                         {
                             tile.SetImage(image);
                         }
