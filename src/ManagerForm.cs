@@ -783,7 +783,6 @@ sealed class ManagerForm : Form
         side.Controls.Add(search);
         side.Controls.Add(sideLabel);
 
-        var main = editMain;
         var header = new TableLayoutPanel { Dock = DockStyle.Top, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, ColumnCount = 1, BackColor = Ui.Background };
         header.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
         var petRow = new TableLayoutPanel { Dock = DockStyle.Fill, AutoSize = true, ColumnCount = 3, RowCount = 1, Margin = new Padding(0, 0, 0, Ui.Px(12)) };
@@ -903,8 +902,8 @@ sealed class ManagerForm : Form
 
         // The scroller keeps the sidebar's margin all the way to its scrollbar;
         // a padded child of it leaves its own strip despite AutoScroll.
-        main.Controls.Add(header);
-        editPage.Controls.Add(main);
+        editMain.Controls.Add(header);
+        editPage.Controls.Add(editMain);
         editPage.Controls.Add(side);
 
         editSaveDelay.Tick += delegate { editSaveDelay.Stop(); SaveEdit(); };
