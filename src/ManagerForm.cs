@@ -1605,7 +1605,7 @@ sealed class ManagerForm : Form
     void Toast(string text)
     {
         // A background job can finish after the window closed.
-        if (IsDisposed) return;   // a background job can finish after the window closed
+        if (IsDisposed) return;
         toast.Pop(text);
     }
 
