@@ -164,11 +164,8 @@ internal sealed class BubblePreview : Control
 
                 using (SolidBrush grass = new SolidBrush(Color.FromArgb(150, 6, 22, 30)))
                     g.FillRectangle(grass, 0, Height - floor, Width, floor);
-                using (SolidBrush tuft = new SolidBrush(Color.FromArgb(80, 255, 255, 255)))
-                {
-                    for (int x = 0; x < 4; x++)
-                        Ui.FillRound(g, Color.FromArgb(80, 255, 255, 255), new RectangleF(Ui.Px(12 + x * 18), Height - floor + Ui.Px(5), Ui.Px(8), Ui.Px(8)), Ui.Px(2));
-                }
+                for (int x = 0; x < 4; x++)
+                    Ui.FillRound(g, Color.FromArgb(80, 255, 255, 255), new RectangleF(Ui.Px(12 + x * 18), Height - floor + Ui.Px(5), Ui.Px(8), Ui.Px(8)), Ui.Px(2));
             }
 
             g.ResetClip();
