@@ -304,7 +304,7 @@ internal sealed class AccentCheck : Control
             if (on)
             {
                 using (var brush = new SolidBrush(Ui.Accent)) g.FillPath(brush, path);
-                using (var pen = new Pen(Ui.OnAccent, (float)Ui.Px(2))
+                using (var pen = new Pen(Ui.OnAccent, Ui.Px(2))
                 {
                     StartCap = LineCap.Round, EndCap = LineCap.Round,
                     LineJoin = LineJoin.Round })
