@@ -270,8 +270,8 @@ sealed class ManagerForm : Form
         string seen = Store.Read("app_version_seen");
         // Written before the comparison, so a crash inside the guide or the changelog still counts
         // as seen and won't repeat on every launch.
-        Store.Write("1.4.0", "app_version_seen");
-        if (seen == "1.4.0")
+        Store.Write(AppVersion.Value, "app_version_seen");
+        if (seen == AppVersion.Value)
         {
             return;
         }
@@ -311,9 +311,9 @@ sealed class ManagerForm : Form
     void ShowWhatsNew()
     {
         // Marked seen up front: reopening a changelog you dismissed would nag
-        Store.Write("1.4.0", "app_version_seen");
-        var release = new AppRelease { Version = "1.4.0" };
-        release.Notes.AddRange(AppChangelog.Notes("1.4.0"));
+        Store.Write(AppVersion.Value, "app_version_seen");
+        var release = new AppRelease { Version = AppVersion.Value };
+        release.Notes.AddRange(AppChangelog.Notes(AppVersion.Value));
         using (var dialog = new ReleaseDialog(release, false))
         {
             dialog.ShowDialog(this);
@@ -455,7 +455,7 @@ sealed class ManagerForm : Form
         }
         versionLabel.Text = release == null
             ? "Desktop Pets 1.4.0 · the newest version, naturally"
-            : string.Format("Desktop Pets {0} · version {1} is available", "1.4.0", release.Version);
+            : string.Format("Desktop Pets {0} · version {1} is available", AppVersion.Value, release.Version);
     }
 
     ContextMenuStrip HelpMenu()
@@ -470,7 +470,7 @@ sealed class ManagerForm : Form
         menu.Items.Add("Desktop Pets Website", null, delegate { Ui.Open("https://zennevel.software/pets/"); });
         menu.Items.Add("About Desktop Pets", null, delegate
         {
-            Ui.Info(this, string.Format("Desktop Pets {0}\nby ZenneVel\n\n{1}pets\nHelp: {2}", "1.4.0", "https://zennevel.software/", "support@zennevel.software"));
+            Ui.Info(this, string.Format("Desktop Pets {0}\nby ZenneVel\n\n{1}pets\nHelp: {2}", AppVersion.Value, "https://zennevel.software/", "support@zennevel.software"));
         });
         return menu;
     }
