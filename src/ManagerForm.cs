@@ -2742,7 +2742,7 @@ sealed class ManagerForm : Form
                 continue;
             }
             string ext = Path.GetExtension(path).ToLowerInvariant();
-            if (ext == ".petpkg")
+            if (ext == Packages.Extension)
             {
                 Act(delegate { EnablePackage(Packages.Add(path)); });
             }
@@ -2759,8 +2759,8 @@ sealed class ManagerForm : Form
                     // A trailing separator is trimmed so GetFileName returns the folder name
                     // instead of "".
                     string id = Pets.Slug(Path.GetFileName(path.TrimEnd('\\', '/')));
-                    Packages.Create(path, Path.Combine(Packages.Dir, id + ".petpkg"), id, null, null, null);
-                    EnablePackage(Packages.Read(Path.Combine(Packages.Dir, id + ".petpkg")));
+                    Packages.Create(path, Path.Combine(Packages.Dir, id + Packages.Extension), id, null, null, null);
+                    EnablePackage(Packages.Read(Path.Combine(Packages.Dir, id + Packages.Extension)));
                 });
             }
             else
