@@ -2129,7 +2129,7 @@ sealed class ManagerForm : Form
         }
         catch (Exception)
         {
-            return "https://zennevel.software/pets/library.json";
+            return PetLibrary.DefaultUrl;
         }
     }
 
