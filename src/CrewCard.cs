@@ -90,14 +90,13 @@ internal sealed class CrewCard : Panel
         // assigned, so this guard is needed.
         if (title == null || badge == null || subtitle == null) return;
         int x = Width - Ui.Px(16), edge = x;
-        int created = top.Count;
         // Walking the list backwards puts the last-added control at the right edge and top[0]
         // leftmost. edge ends at the left edge of top[0], or at the right margin when the row is
         // empty.
         for (int i = top.Count - 1; i >= 0; i--) { Control c = top[i]; x -= c.Width; c.Location = new Point(x, Ui.Px(16)); edge = x; x -= Ui.Px(10); }
         // Reserves the caption width plus a 10px gap, matching where OnPaintBackground draws it,
         // 8px left of top[0].
-        if (topCaption != null && created > 0) edge -= TextRenderer.MeasureText(topCaption, Ui.Small).Width + Ui.Px(10);
+        if (topCaption != null && top.Count > 0) edge -= TextRenderer.MeasureText(topCaption, Ui.Small).Width + Ui.Px(10);
         int bx = Width - Ui.Px(16), bedge = bx;
         for (int i = bottom.Count - 1; i >= 0; i--) { Control c = bottom[i]; bx -= c.Width; c.Location = new Point(bx, Height - Ui.Px(14) - c.Height); bedge = bx; bx -= Ui.Px(8); }
         // The live pill takes precedence over the badge. Its width is text + 34: the pill is text
