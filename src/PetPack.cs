@@ -152,7 +152,7 @@ internal sealed class PetPack {
         // non-null here.
         if (Animations.TryGetValue("failed", out failed) && Frames.TryGetValue("failed", out failedFrames) && failedFrames.Count >= 2) {
             var behaviors = J.Obj(J.Get(m, "behaviors")) ?? new Dictionary<string, object>();
-            Action<string, int, double, double> age = (name, count, fps, shake) => {
+            Action<string, int, double, double> borrow = (name, count, fps, shake) => {
                 // An animation the manifest defines under the same name always wins over the
                 // borrowed copy.
                 if (Animations.ContainsKey(name) || failed.Columns == null) return;
@@ -165,10 +165,10 @@ internal sealed class PetPack {
             // "fall" takes up to three leading frames of failed at 8 fps with no shake. For
             // example, a failed row of ten frames gives a three-frame fall lasting 3 / 8 = 0.375
             // s.
-            if (!behaviors.ContainsKey("fall")) age("fall", Math.Min(3, failedFrames.Count), 8, 0);
+            if (!behaviors.ContainsKey("fall")) borrow("fall", Math.Min(3, failedFrames.Count), 8, 0);
             // A manifest that maps the drag trigger, or an animation named "drag", suppresses the
             // borrowed one-frame "carried" pose.
-            if (!behaviors.ContainsKey("drag") && !Animations.ContainsKey("drag")) age("carried", 1, 6, 1.4);
+            if (!behaviors.ContainsKey("drag") && !Animations.ContainsKey("drag")) borrow("carried", 1, 6, 1.4);
         }
 
         // Look & follow, out of the rows the manifest names.
@@ -211,14 +211,14 @@ internal sealed class PetPack {
             // This reads "keep" from the same look object that produced the frames. LookFrames is
             // non-empty only when look was non-null.
             bool? keep = J.Bool(J.Get(look, "keep"));
-            if (keep != true && Frames.TryGetValue("idle", out var idle0) && idle0.Count > 0) {
-                int money = VisibleWidth(idle0[0]);
+            if (keep != true && Frames.TryGetValue("idle", out var idleFrames) && idleFrames.Count > 0) {
+                int idleWidth = VisibleWidth(idleFrames[0]);
                 var widths = new List<int>(System.Linq.Enumerable.OrderBy(
                     System.Linq.Enumerable.Select(LookFrames, VisibleWidth), w => w));
                 // The median visible width of the look frames is compared against the first idle
                 // frame. For example, widths sorted as [100, 140, 150] over an idle width of 100
                 // give a ratio of 1.4, which is above 1.3, so the look frames are dropped.
-                double ratio = (double)widths[widths.Count / 2] / Math.Max(1, money);
+                double ratio = (double)widths[widths.Count / 2] / Math.Max(1, idleWidth);
                 if (ratio > 1.3) {
                     Notes.Add($"the look frames are close-up portraits ({ratio:0.0}× wider than the idle pose), so eyes-follow-mouse is off to keep the full body. " +
                         "Redraw rows 9–10 full body, or add \"keep\": true under \"look\" to use them anyway.");
@@ -232,7 +232,7 @@ internal sealed class PetPack {
         string neutral = J.Str(look, "neutral") ?? "idle";
         // Frames holds only animations that produced at least one frame, so the fallback finds a
         // frame whenever loading succeeded.
-        if (Frames.TryGetValue(neutral, out var frames0) && frames0.Count > 0) NeutralFrame = frames0[0];
+        if (Frames.TryGetValue(neutral, out var neutralFrames) && neutralFrames.Count > 0) NeutralFrame = neutralFrames[0];
         else NeutralFrame = System.Linq.Enumerable.FirstOrDefault(
             System.Linq.Enumerable.Select(System.Linq.Enumerable.OrderBy(Frames, kv => kv.Key, StringComparer.Ordinal),
                 kv => System.Linq.Enumerable.FirstOrDefault(kv.Value)),
