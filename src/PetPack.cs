@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 
 internal sealed class AnimationSpec {
     public string Name, Sheet, Effect;
@@ -45,13 +46,9 @@ internal sealed class AnimationSpec {
         object frames = J.Get(json, "frames");
         // A numeric "frames" means the first N columns, and a negative N gives an empty list.
         // Non-integer entries in a list are skipped silently.
-        if (Json.IsNumber(frames)) a.Columns = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Range(0, Math.Max(0, J.Int(frames).Value)));
+        if (Json.IsNumber(frames)) a.Columns = Enumerable.Range(0, Math.Max(0, J.Int(frames).Value)).ToList();
         else if (frames is List<object> list)
-            a.Columns = new List<int>(System.Linq.Enumerable.Select(
-                System.Linq.Enumerable.Where(
-                    System.Linq.Enumerable.Select(list, f => J.Int(f)),
-                    f => f.HasValue),
-                f => f.Value));
+            a.Columns = new List<int>(list.Select(f => J.Int(f)).Where(f => f.HasValue).Select(f => f.Value));
         else a.Columns = null;
         return a;
     }
@@ -119,7 +116,7 @@ internal sealed class PetPack {
         var anims = J.Obj(J.Get(m, "animations")) ?? new Dictionary<string, object>();
         // Animations are loaded in ordinal name order so that problems are reported in a
         // repeatable order and effect images are loaded by the first animation that names them.
-        foreach (string name in System.Linq.Enumerable.OrderBy(anims.Keys, k => k, StringComparer.Ordinal)) {
+        foreach (string name in anims.Keys.OrderBy(k => k, StringComparer.Ordinal)) {
             var json = J.Obj(anims[name]);
             if (json == null) { Problems.Add($"animation '{name}' is not an object"); continue; }
             var spec = AnimationSpec.From(name, json, sheet, Cell);
@@ -157,10 +154,10 @@ internal sealed class PetPack {
                 // borrowed copy.
                 if (Animations.ContainsKey(name) || failed.Columns == null) return;
                 var clone = failed.Clone();
-                clone.Name = name; clone.Columns = new List<int>(System.Linq.Enumerable.Take(failed.Columns, count));
+                clone.Name = name; clone.Columns = new List<int>(failed.Columns.Take(count));
                 clone.Fps = fps; clone.RepeatCount = 1; clone.Shake = shake;
                 Animations[name] = clone;
-                Frames[name] = new List<SpriteFrame>(System.Linq.Enumerable.Take(failedFrames, count));
+                Frames[name] = new List<SpriteFrame>(failedFrames.Take(count));
             };
             // "fall" takes up to three leading frames of failed at 8 fps with no shake. For
             // example, a failed row of ten frames gives a three-frame fall lasting 3 / 8 = 0.375
@@ -174,11 +171,8 @@ internal sealed class PetPack {
         // Look & follow, out of the rows the manifest names.
         Dictionary<string, object> look = J.Obj(J.Get(m, "look"));
         if (look != null) {
-            List<int> rows = new List<int>(System.Linq.Enumerable.Select(
-                System.Linq.Enumerable.Where(
-                    System.Linq.Enumerable.Select(J.Arr(J.Get(look, "rows")) ?? new List<object>(), r => J.Int(r)),
-                    r => r.HasValue),
-                r => r.Value));
+            List<int> rows = new List<int>((J.Arr(J.Get(look, "rows")) ?? new List<object>())
+                .Select(r => J.Int(r)).Where(r => r.HasValue).Select(r => r.Value));
             int count = J.Int(J.Get(look, "count")) ?? 16;
             string file = J.Str(look, "sheet") ?? sheet;
             try {
@@ -188,11 +182,11 @@ internal sealed class PetPack {
                 var all = new List<SpriteFrame>();
                 foreach (int r in rows) {
                     List<int> usedCols;
-                    all.AddRange(LoadFrames(file, r, System.Linq.Enumerable.ToList(System.Linq.Enumerable.Range(0, Math.Max(1, columnsPerRow))), Cell, $"look row {r}", false, out usedCols));
+                    all.AddRange(LoadFrames(file, r, Enumerable.Range(0, Math.Max(1, columnsPerRow)).ToList(), Cell, $"look row {r}", false, out usedCols));
                 }
                 // Look frames fill directions in the order the rows are listed, left to right
                 // within each row, and stop after count.
-                LookFrames = new List<SpriteFrame>(System.Linq.Enumerable.Take(all, count));
+                LookFrames = new List<SpriteFrame>(all.Take(count));
                 LookRows = rows;
                 // A short total discards every look frame rather than keeping a partial set of
                 // directions.
@@ -213,8 +207,7 @@ internal sealed class PetPack {
             bool? keep = J.Bool(J.Get(look, "keep"));
             if (keep != true && Frames.TryGetValue("idle", out var idleFrames) && idleFrames.Count > 0) {
                 int idleWidth = VisibleWidth(idleFrames[0]);
-                var widths = new List<int>(System.Linq.Enumerable.OrderBy(
-                    System.Linq.Enumerable.Select(LookFrames, VisibleWidth), w => w));
+                var widths = new List<int>(LookFrames.Select(VisibleWidth).OrderBy(w => w));
                 // The median visible width of the look frames is compared against the first idle
                 // frame. For example, widths sorted as [100, 140, 150] over an idle width of 100
                 // give a ratio of 1.4, which is above 1.3, so the look frames are dropped.
@@ -233,15 +226,13 @@ internal sealed class PetPack {
         // Frames holds only animations that produced at least one frame, so the fallback finds a
         // frame whenever loading succeeded.
         if (Frames.TryGetValue(neutral, out var neutralFrames) && neutralFrames.Count > 0) NeutralFrame = neutralFrames[0];
-        else NeutralFrame = System.Linq.Enumerable.FirstOrDefault(
-            System.Linq.Enumerable.Select(System.Linq.Enumerable.OrderBy(Frames, kv => kv.Key, StringComparer.Ordinal),
-                kv => System.Linq.Enumerable.FirstOrDefault(kv.Value)),
-            f => f != null);
+        else NeutralFrame = Frames.OrderBy(kv => kv.Key, StringComparer.Ordinal)
+            .Select(kv => kv.Value.FirstOrDefault()).FirstOrDefault(f => f != null);
 
         // Behaviors: which animations answer each trigger, in order.
         var behs = J.Obj(J.Get(m, "behaviors")) ?? new Dictionary<string, object>();
         // Keys are walked in ordinal order so that problem messages come out in a stable order.
-        foreach (string key in System.Linq.Enumerable.OrderBy(behs.Keys, k => k, StringComparer.Ordinal))
+        foreach (string key in behs.Keys.OrderBy(k => k, StringComparer.Ordinal))
             if (Triggers.Parse(key) == null) Problems.Add($"unknown trigger '{key}' in behaviors");
         foreach (Trigger t in Triggers.All) {
             string raw = Triggers.Raw(t);
@@ -250,19 +241,17 @@ internal sealed class PetPack {
                 List<string> names = J.StringList(behs[raw]);
                 // Names that point at missing animations are reported and then filtered out, so
                 // Behaviors lists only playable names.
-                foreach (string bad in System.Linq.Enumerable.Where(names, n => !Animations.ContainsKey(n)))
+                foreach (string bad in names.Where(n => !Animations.ContainsKey(n)))
                     Problems.Add($"behavior '{raw}' uses missing animation '{bad}'");
-                Behaviors[t] = System.Linq.Enumerable.ToList(
-                    System.Linq.Enumerable.Where(names, n => Animations.ContainsKey(n)));
+                Behaviors[t] = names.Where(n => Animations.ContainsKey(n)).ToList();
             } else {
                 // fidget keeps every playable default as a pool; the other triggers take the first.
-                List<string> defaults = System.Linq.Enumerable.ToList(
-                    System.Linq.Enumerable.Where(Triggers.Defaults(t), n => Animations.ContainsKey(n)));
+                List<string> defaults = Triggers.Defaults(t).Where(n => Animations.ContainsKey(n)).ToList();
                 // Fidget keeps the whole filtered default list. Any other trigger without an
                 // explicit entry gets at most one animation, and gets an empty list if none of its
                 // defaults exist.
                 Behaviors[t] = t == Trigger.Fidget ? defaults
-                    : System.Linq.Enumerable.ToList(System.Linq.Enumerable.Take(defaults, 1));
+                    : defaults.Take(1).ToList();
             }
         }
         // This runs after every LoadFrames call, since Sheet reuses cached sheets across
