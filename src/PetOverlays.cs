@@ -64,7 +64,7 @@ internal sealed class CrowFlock {
     /// Five flap poses built once and shared by every crow; the wing-tip value runs up and back
     /// down, so cycling through the index gives a full flap.
     /// </summary>
-    static readonly GraphicsPath[] shapes = new double[] { 1.0, 0.5, -0.1, -0.7, -0.1 }.Select(TailPath).ToArray();
+    static readonly GraphicsPath[] shapes = new double[] { 1.0, 0.5, -0.1, -0.7, -0.1 }.Select(CrowPath).ToArray();
     readonly List<Crow> live = new List<Crow>();
     double carry;
 
@@ -74,7 +74,7 @@ internal sealed class CrowFlock {
     // Unit body: head and beak toward +y, tail toward -y, and a wing either
     // side whose tip rises or falls with the flap value. Each wing is two
     // quadratic curves.
-    static GraphicsPath TailPath(double tailAngle) {
+    static GraphicsPath CrowPath(double flap) {
         GraphicsPath path = new GraphicsPath(FillMode.Winding);
         path.AddEllipse(-0.07f, -0.10f, 0.14f, 0.20f);
         path.AddEllipse(-0.05f, 0.07f, 0.10f, 0.10f);
@@ -86,7 +86,7 @@ internal sealed class CrowFlock {
             new PointF(0, -0.19f),
             new PointF(0.07f, -0.24f), new PointF(0.05f, -0.08f)
         });
-        float tip = (float)(0.04 + 0.30 * tailAngle);
+        float tip = (float)(0.04 + 0.30 * flap);
         foreach (float sign in new float[] { -1, 1 }) {
             PointF from = new PointF(sign * 0.05f, 0.04f),
                 toOutTip = new PointF(sign * 0.27f, tip + 0.20f),
