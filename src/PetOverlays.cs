@@ -9,7 +9,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Windows.Forms;
-#pragma warning disable 219
 
 internal sealed class ZzzEffect {
     public bool Visible;
