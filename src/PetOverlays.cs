@@ -208,9 +208,9 @@ internal sealed class AgentBadge {
         g.SmoothingMode = SmoothingMode.AntiAlias;
         g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
         using (Font font = new Font(Paint.Semibold, (float)(10.5 * u), FontStyle.Regular, GraphicsUnit.Pixel)) {
-        SizeF text = g.MeasureString(this.text, font, PointF.Empty, StringFormat.GenericTypographic);
+        SizeF textSize = g.MeasureString(text, font, PointF.Empty, StringFormat.GenericTypographic);
         double height = 18 * u, dot = 20 * u;
-        double pillWidth = Math.Ceiling(8 * u + dot + text.Width + 9 * u);
+        double pillWidth = Math.Ceiling(8 * u + dot + textSize.Width + 9 * u);
         // Clamps the pill inside the canvas with a 2u margin; when the pill is wider than the
         // canvas the left clamp wins and it starts at 2u.
         double x = Math.Min(Math.Max(centreX - pillWidth / 2, 2 * u), Math.Max(2 * u, canvasW - pillWidth - 2 * u));
@@ -223,7 +223,7 @@ internal sealed class AgentBadge {
             g.DrawPath(border, body);
         }
         using (SolidBrush ink = new SolidBrush(Paint.Rgb(1, 1, 1, 0.95)))
-            g.DrawString(this.text, font, ink, (float)(x + 8 * u + dot), (float)(y + (height - text.Height) / 2 + 0.5 * u), StringFormat.GenericTypographic);
+            g.DrawString(text, font, ink, (float)(x + 8 * u + dot), (float)(y + (height - textSize.Height) / 2 + 0.5 * u), StringFormat.GenericTypographic);
         if (done) {
             using (GraphicsPath check = Paint.Text("✓", Paint.Symbols, FontStyle.Bold, 12 * u, new PointD(x + 8 * u + 8 * u, y + height / 2)))
             using (SolidBrush fill = new SolidBrush(Paint.Rgb(0.40, 0.90, 0.55, 1)))
