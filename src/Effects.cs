@@ -282,14 +282,14 @@ sealed class SpeechBubble
       double cy = headTop - 8 * s - h;
 
       // The burst slams in from 2.4x, undershoots, overshoots, and is settled by 0.28s.
-      double pop = t < 0.4 ? Paint.Keyframes(t, new[] { 0, 0.1, 0.18, Exit, 0.4 },
+      double pop = t < 0.4 ? Paint.Keyframes(t, new[] { 0, 0.1, 0.18, 0.28, 0.4 },
          new[] { 2.4, 0.88, 1.06, 1, 1 }) : 1;
-      double spin = t < 0.4 ? Paint.Keyframes(t, new[] { 0, 0.1, 0.18, Exit },
+      double spin = t < 0.4 ? Paint.Keyframes(t, new[] { 0, 0.1, 0.18, 0.28 },
          new[] { -14.0, 4, -3, -6 }) : -6;
       if (exitT > 0)
          pop = 1 - 0.4 * exitT;
       // After the spin settles, a short shake runs until 0.46s, about 2*s wide at a fast sine.
-      double shake = t > Exit && t < 0.46 ? Math.Sin(t * 90) * 2 * s : 0;
+      double shake = t > 0.28 && t < 0.46 ? Math.Sin(t * 90) * 2 * s : 0;
 
       // Pow lines that push outward and fade over the first half-second.
       double lines = t < 0.1 ? 0 : t < 0.5 ? 1 - (t - 0.1) / 0.4 : 0;
