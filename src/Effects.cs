@@ -594,11 +594,11 @@ sealed class SleepBubble
       double r = Math.Max(diameter / 2 * popScale, 4);
 
       var state = g.Save();
-      using (var t0 = new Matrix())
+      using (var transform = new Matrix())
       {
-         t0.Translate((float)popCentre.X, (float)popCentre.Y);
-         t0.Scale((float)scale, (float)scale);
-         g.MultiplyTransform(t0);
+         transform.Translate((float)popCentre.X, (float)popCentre.Y);
+         transform.Scale((float)scale, (float)scale);
+         g.MultiplyTransform(transform);
 
          using var line = new Pen(Paint.Rgb(0.24, 0.50, 0.85, opacity),
             (float)Math.Max(1.5 * u, r * 0.16))
