@@ -1246,12 +1246,12 @@ internal sealed class PetController
     private bool HitTest(PointD p)
     {
         if (!visible || shown == null || spriteRect.W <= 0) return false;
-        // ox is reused here as a local point relative to the canvas, rounded as ApplyPosition
+        // local is the point relative to the canvas, rounded as ApplyPosition
         // rounds the window.
-        PointD ox = new PointD(p.X - Math.Round(this.ox), p.Y - Math.Round(this.oy));
-        if (!spriteRect.Contains(ox)) return false;
-        double x = (ox.X - spriteRect.X) / spriteRect.W;
-        double y = (ox.Y - spriteRect.Y) / spriteRect.H;
+        PointD local = new PointD(p.X - Math.Round(ox), p.Y - Math.Round(oy));
+        if (!spriteRect.Contains(local)) return false;
+        double x = (local.X - spriteRect.X) / spriteRect.W;
+        double y = (local.Y - spriteRect.Y) / spriteRect.H;
         // Pixels with alpha 40 or less count as holes, so nearly clear fringes do not catch
         // clicks.
         return shown.AlphaAt(x, y) > 40;
