@@ -1620,8 +1620,8 @@ internal sealed class PetController
             ? (current != null ? new List<Display> { current } : new List<Display>())
             : (searching && there != null ? new List<Display> { there } : displays);
         if (from.Count == 0) return;
-        Display d2 = Rnd.Pick(from);
-        RectD area = d2.Work;
+        Display display = Rnd.Pick(from);
+        RectD area = display.Work;
 
         // The work area must fit the canvas (less its side room) with 8u margins. Otherwise no
         // walk.
