@@ -20,11 +20,11 @@ static class Tricks
     public static List<string> Pool(IEnumerable<string> animations, Func<Trigger, List<string>> behaviors)
     {
         // Names bound to movement triggers are excluded even when they are also bound to Fidget.
-        var walks = new HashSet<string>(Never, StringComparer.OrdinalIgnoreCase);
-        foreach (Trigger t in Movement) foreach (string b in behaviors(t)) walks.Add(b);
+        var excluded = new HashSet<string>(Never, StringComparer.OrdinalIgnoreCase);
+        foreach (Trigger t in Movement) foreach (string b in behaviors(t)) excluded.Add(b);
         var pool = new List<string>();
         foreach (string name in behaviors(Trigger.Fidget).Concat(animations))
-            if (!walks.Contains(name) && !pool.Contains(name)) pool.Add(name);
+            if (!excluded.Contains(name) && !pool.Contains(name)) pool.Add(name);
         return pool;
     }
 
