@@ -901,18 +901,18 @@ internal sealed class PetController
     private bool TravelDirection(out double sign, out double speed)
     {
         // Speeds are scaled by the pet's size and the display scale.
-        double area = settings.Size * u;
+        double size = settings.Size * u;
         sign = 0; speed = 0;
         // Only looping travel modes count as travel. One-shots return false.
         if (mode == null || ((PetMode)mode).Kind != ModeKind.Loop) return false;
         switch (((PetMode)mode).Trigger)
         {
-            case Trigger.WalkLeft:  sign = -1; speed = WalkSpeed * area; return true;
-            case Trigger.WalkRight: sign = +1; speed = WalkSpeed * area; return true;
-            case Trigger.FleeLeft:  sign = -1; speed = FleeSpeed * area; return true;
-            case Trigger.FleeRight: sign = +1; speed = FleeSpeed * area; return true;
-            case Trigger.DragLeft:  sign = -1; speed = DragSpeed * area; return true;
-            case Trigger.DragRight: sign = +1; speed = DragSpeed * area; return true;
+            case Trigger.WalkLeft:  sign = -1; speed = WalkSpeed * size; return true;
+            case Trigger.WalkRight: sign = +1; speed = WalkSpeed * size; return true;
+            case Trigger.FleeLeft:  sign = -1; speed = FleeSpeed * size; return true;
+            case Trigger.FleeRight: sign = +1; speed = FleeSpeed * size; return true;
+            case Trigger.DragLeft:  sign = -1; speed = DragSpeed * size; return true;
+            case Trigger.DragRight: sign = +1; speed = DragSpeed * size; return true;
         }
         return false;
     }
