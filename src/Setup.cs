@@ -188,7 +188,7 @@ sealed class SetupForm : Form
 
         string folderNote = "Version 1.4.0 · free · installs just for you, no administrator needed";
         if (installed != null)
-            folderNote = installed == "1.4.0"
+            folderNote = installed == AppVersion.Value
                 ? "Version " + installed + " is installed. Install it again to repair it."
                 : "Version " + installed + " is installed · this updates it to 1.4.0. Your pets stay.";
         Label folder = Ui.Label(folderNote, Ui.Small, Ui.Subtle);
@@ -214,7 +214,7 @@ sealed class SetupForm : Form
 
         // The button wording matches the note above: a fresh install, a same-version repair, or an
         // update.
-        string installText = installed == null ? "Install Desktop Pets" : (installed == "1.4.0" ? "Reinstall" : "Update to 1.4.0");
+        string installText = installed == null ? "Install Desktop Pets" : (installed == AppVersion.Value ? "Reinstall" : "Update to 1.4.0");
         installButton = Ui.Primary(installText, delegate { StartInstall(); });
         cancelButton = Ui.Button("Cancel", delegate { Close(); });
         installButton.MinimumSize = cancelButton.MinimumSize = new Size(Ui.Px(96), Ui.Px(36));
